@@ -1,0 +1,251 @@
+using System.Text;
+using RocksDbSharp;
+
+namespace PrineRio.Helpers;
+
+public class IncrementalHelper : IDisposable
+{
+    private RocksDb _dbMigratedMessages;
+    private RocksDb _dbSkippedMessages;
+    private RocksDb _dbFailedMessages;
+
+    private bool _disposed;
+
+    public string? PstFilePath { get; set; }
+    public string? LogFilePath { get; set; }
+    public string? UserEmail { get; set; }
+
+    public IncrementalHelper(string dbFolderPath) : this(dbFolderPath, readOnly: false)
+    {
+    }
+    
+    public IncrementalHelper(string dbFolderPath, bool readOnly)
+    {
+        var columnOptions = new DbOptions()
+            .SetCreateIfMissing(false)
+            .SetCompression(Compression.Snappy) 
+            .SetWriteBufferSize(64 * 1024 * 1024); 
+
+        string pstInfoPath = Path.Combine(dbFolderPath, "info.txt");
+        if (File.Exists(pstInfoPath))
+        {
+            string[] lines = File.ReadAllLines(pstInfoPath);
+            PstFilePath = lines.Length > 0 ? lines[0] : null;
+            UserEmail = lines.Length > 1 ? lines[1] : null;
+            LogFilePath = lines.Length > 2 ? lines[2] : null;
+        }
+
+        string successDbPath = Path.Combine(dbFolderPath, "success.db");
+        string skippedDbPath = Path.Combine(dbFolderPath, "skipped.db");
+        string failedDbPath = Path.Combine(dbFolderPath, "failed.db");
+        
+        if (readOnly)
+        {
+            _dbMigratedMessages = RocksDb.OpenReadOnly(columnOptions, successDbPath, false);
+            _dbSkippedMessages = RocksDb.OpenReadOnly(columnOptions, skippedDbPath, false);
+            _dbFailedMessages = RocksDb.OpenReadOnly(columnOptions, failedDbPath, false);
+        }
+        else
+        {
+            _dbMigratedMessages = RocksDb.Open(columnOptions, successDbPath);
+            _dbSkippedMessages = RocksDb.Open(columnOptions, skippedDbPath);
+            _dbFailedMessages = RocksDb.Open(columnOptions, failedDbPath);
+        }
+    }
+
+    public IncrementalHelper(string pstFilePath, string userEmail, string logFilePath)
+    {
+        var columnOptions = new DbOptions()
+            .SetCreateIfMissing(true)
+            .SetCompression(Compression.Snappy) 
+            .SetWriteBufferSize(64 * 1024 * 1024); 
+
+        PstFilePath = pstFilePath;
+        UserEmail = userEmail;
+        LogFilePath = logFilePath;
+
+        string folder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NordeLix PST To IMAP Migration Tool"),
+            $"{Guid.NewGuid().ToString("N")}");
+
+        Directory.CreateDirectory(folder);
+        
+        File.WriteAllLines(Path.Combine(folder, "info.txt"), new[]
+        {
+            pstFilePath, userEmail, logFilePath,
+        });
+        
+        string successDbPath = Path.Combine(folder, "success.db");
+        string skippedDbPath = Path.Combine(folder, "skipped.db");
+        string failedDbPath = Path.Combine(folder, "failed.db");
+
+        _dbMigratedMessages = RocksDb.Open(columnOptions, successDbPath);
+        _dbSkippedMessages = RocksDb.Open(columnOptions, skippedDbPath);
+        _dbFailedMessages = RocksDb.Open(columnOptions, failedDbPath);
+    }
+
+    public bool HasMigrated(string entryIdString) 
+    {
+        ThrowIfDisposed();
+        var flag = _dbMigratedMessages.Get(entryIdString);
+        return flag != null;
+    }
+
+    public void MarkAsProcessed(string entryIdString, string successFlag, string folderId = null)
+    {
+        ThrowIfDisposed();
+        
+        if (successFlag.Equals("S"))
+        {
+            _dbMigratedMessages.Put(entryIdString, successFlag ?? "");
+        }
+        else if (successFlag.Equals("F"))
+        {
+            _dbFailedMessages.Put(entryIdString, folderId ?? "");
+        }
+        else
+        {
+            if (_dbSkippedMessages.Get(entryIdString) == null)
+            {
+                _dbSkippedMessages.Put(entryIdString, folderId ?? "");
+            }
+        }
+    }
+
+    public IEnumerable<(string entryId, string folderId)> EnumerateFailedEntries()
+    {
+        ThrowIfDisposed();
+        
+        var iterator = _dbFailedMessages.NewIterator();
+        try
+        {
+            iterator.SeekToFirst();
+            while (iterator.Valid())
+            {
+                string entryId = Encoding.UTF8.GetString(iterator.Key());
+                string folderId = Encoding.UTF8.GetString(iterator.Value());
+                
+                yield return (entryId, folderId);
+                
+                iterator.Next();
+            }
+        }
+        finally
+        {
+            iterator?.Dispose();
+        }
+    }
+
+    public int GetSuccessEntryCount()
+    {
+        ThrowIfDisposed();
+        
+        int count = 0;
+        using var iterator = _dbMigratedMessages.NewIterator();
+        iterator.SeekToFirst();
+        
+        while (iterator.Valid())
+        {
+            count++;
+            iterator.Next();
+        }
+        
+        return count;
+    }
+
+    public int GetFailedEntryCount()
+    {
+        ThrowIfDisposed();
+        
+        int count = 0;
+        using var iterator = _dbFailedMessages.NewIterator();
+        iterator.SeekToFirst();
+        
+        while (iterator.Valid())
+        {
+            count++;
+            iterator.Next();
+        }
+        
+        return count;
+    }
+    
+    public int GetSkippedCount()
+    {
+        ThrowIfDisposed();
+        
+        int count = 0;
+        using var iterator = _dbSkippedMessages.NewIterator();
+        iterator.SeekToFirst();
+        
+        while (iterator.Valid())
+        {
+            count++;
+            iterator.Next();
+        }
+        
+        return count;
+    }
+    
+    public void ClearFailedMessagesAfterSuccess(string entryId)
+    {
+        ThrowIfDisposed();
+        
+        if (string.IsNullOrEmpty(entryId))
+            return;
+            
+        try
+        {
+            _dbFailedMessages.Remove(entryId);
+        }
+        catch
+        {
+            // Suppress exceptions
+        }
+    }
+    
+    private void ThrowIfDisposed()
+    {
+        if (_disposed)
+            throw new ObjectDisposedException(nameof(IncrementalHelper));
+    }
+        
+    public void Dispose()
+    {
+        if (_disposed)
+            return;
+                
+        try
+        {
+            _dbMigratedMessages?.Dispose();
+        }
+        catch { }
+            
+        try
+        {
+            _dbFailedMessages?.Dispose();
+        }
+        catch { }
+                
+        try
+        {
+            _dbSkippedMessages?.Dispose();
+        }
+        catch { }
+
+        _dbMigratedMessages = null!;
+        _dbFailedMessages = null!;
+        _dbSkippedMessages = null!;
+
+        PstFilePath = null!;
+        UserEmail = null!;
+        LogFilePath = null!;
+
+        _disposed = true;
+        GC.SuppressFinalize(this);
+    }
+
+    ~IncrementalHelper()
+    {
+        Dispose();
+    }
+}

@@ -1,0 +1,11 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+namespace PrineRio.ViewModels
+{
+    internal partial class ActivateWindowViewModel : ViewModelBase
+    {
+        [ObservableProperty]
+        string _actvationMessage = "Activate purchased license";
+        [ObservableProperty]
+        string _serialNumber = "";
+    }
+}

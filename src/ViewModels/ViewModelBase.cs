@@ -1,0 +1,9 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace PrineRio.ViewModels
+{
+    public class ViewModelBase : ObservableObject
+    {
+    }
+
+}
