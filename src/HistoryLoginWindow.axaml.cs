@@ -16,6 +16,10 @@ public partial class HistoryLoginWindow : Window
 {
     public DialogResult Result { get; set; }
     public ImapClient ImapClient { get; set; }
+    public HistoryLoginWindow()
+    {
+        InitializeComponent();
+    }
     public HistoryLoginWindow(string userEmail)
     {
         InitializeComponent();

@@ -111,7 +111,7 @@ public class ImapServerFinder
         if (!string.IsNullOrEmpty(knownProvider))
             return knownProvider;
 
-        string autodiscoverResult = await CheckDnsAutodiscoverAsync(domain);
+        string autodiscoverResult = await CheckAutodiscoverAsync(domain, emailAddress);
         if (!string.IsNullOrEmpty(autodiscoverResult))
             return autodiscoverResult;
 
@@ -449,7 +449,7 @@ public class ImapServerFinder
                 using var client = new TcpClient();
                 var connectTask = client.ConnectAsync(server, port);
                 
-                if (await Task.WhenAny(connectTask, Task.Delay(3000)) == connectTask)
+                if (await Task.WhenAny(connectTask, Task.Delay(3000)) == connectTask && client.Connected)
                     return true;
             }
             catch

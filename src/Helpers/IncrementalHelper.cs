@@ -8,6 +8,7 @@ public class IncrementalHelper : IDisposable
     private RocksDb _dbMigratedMessages;
     private RocksDb _dbSkippedMessages;
     private RocksDb _dbFailedMessages;
+    private readonly List<RocksDb> _earlierMigratedMessages = new();
 
     private bool _disposed;
 
@@ -64,8 +65,13 @@ public class IncrementalHelper : IDisposable
         UserEmail = userEmail;
         LogFilePath = logFilePath;
 
-        string folder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NordeLix PST To IMAP Migration Tool"),
-            $"{Guid.NewGuid().ToString("N")}");
+        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NordeLix PST To IMAP Migration Tool");
+        // Earlier migrations of this PST to this account: what they migrated counts as migrated (incremental runs skip it).
+        foreach (var earlier in Directory.Exists(root) ? Directory.GetDirectories(root) : [])
+            if (File.Exists(Path.Combine(earlier, "info.txt")) && File.ReadLines(Path.Combine(earlier, "info.txt")).Take(2).SequenceEqual([pstFilePath, userEmail]))
+                try { _earlierMigratedMessages.Add(RocksDb.OpenReadOnly(new DbOptions(), Path.Combine(earlier, "success.db"), false)); } catch { }
+
+        string folder = Path.Combine(root, $"{Guid.NewGuid().ToString("N")}");
 
         Directory.CreateDirectory(folder);
         
@@ -87,7 +93,7 @@ public class IncrementalHelper : IDisposable
     {
         ThrowIfDisposed();
         var flag = _dbMigratedMessages.Get(entryIdString);
-        return flag != null;
+        return flag != null || _earlierMigratedMessages.Any(db => db.Get(entryIdString) != null);
     }
 
     public void MarkAsProcessed(string entryIdString, string successFlag, string folderId = null)
@@ -231,6 +237,9 @@ public class IncrementalHelper : IDisposable
             _dbSkippedMessages?.Dispose();
         }
         catch { }
+
+        foreach (var db in _earlierMigratedMessages)
+            try { db.Dispose(); } catch { }
 
         _dbMigratedMessages = null!;
         _dbFailedMessages = null!;

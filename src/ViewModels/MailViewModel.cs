@@ -4,6 +4,7 @@ using PrineRio.Models;
 using PrineRio.Services;
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
+using MessageInfo = PrineRio.Models.MessageInfo;
 using AvaloniaWebView;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -29,6 +29,11 @@ public partial class CalendarView : UserControl
         DataContextChanged += (_, __) =>
         {
             var vm = DataContext as CalendarViewModel;
+            if (vm?.MonthView.DataContext is MonthViewModel monthViewModel)
+            {
+                monthViewModel.OffcanvasOpened += OnOffcanvasViewStateChanged;
+                monthViewModel.OffcanvasClosed += OnOffcanvasViewStateChanged;
+            }
         };
     }
 
@@ -118,6 +123,7 @@ public partial class CalendarView : UserControl
                 }
             }
             calendar!.UpdateCalendar();
+            _ = viewModel.UpdateCalendar();
         }
     }
 

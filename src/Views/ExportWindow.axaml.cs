@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Aspose.Email.Clients;
-using Aspose.Email.Clients.Exchange.WebService;
 using Aspose.Email.Clients.Imap;
 using System;
 using System.Threading.Tasks;
@@ -90,7 +89,7 @@ public partial class ExportWindow : Window
             progressViewModel.ImapClient.SecurityOptions = SecurityOptions.Auto;
             progressViewModel.ImapClient.Timeout = 100000000;
             progressViewModel.ImapClient.ConnectionsQuantity = Math.Min(Environment.ProcessorCount, 5);
-            progressViewModel.ImapClient.UseMultiConnection = MultiConnectionMode.Disable;
+            progressViewModel.ImapClient.UseMultiConnection = MultiConnectionMode.Disabled;
             try
             {
                 if (await System.Threading.Tasks.Task.Run(() => progressViewModel.ImapClient.ValidateCredentials()))

@@ -16,6 +16,8 @@ namespace PrineRio.ViewModels
         [ObservableProperty]
         private string _copyright = "© 2025 NordeLix Software (P) LTD. All rights reserved";
 
+        public string LicenseType => App.IsDemo ? "Demo Version" : "Licensed Version";
+
         public AboutWindowViewModel()
         {
         }

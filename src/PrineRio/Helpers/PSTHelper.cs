@@ -1,6 +1,5 @@
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
-using PrineRio.Views.ViewModels;
 using PrineRio.Views;
 using Avalonia.Media.Imaging;
 using Avalonia.Media;
@@ -18,9 +17,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using static System.Runtime.CompilerServices.RuntimeHelpers;
-using Aspose.Email.Exceptions;
 using System.Text.Json;
-using PrineRio.Views.Pages;
 
 namespace PrineRio.Helpers
 {
@@ -153,7 +150,7 @@ namespace PrineRio.Helpers
                     j++;
                 }
 
-                if (j < count && j > start)
+                if (j > start)
                 {
                     int overlaps = j - start;
                     double width = 1.0 / overlaps;
@@ -169,11 +166,6 @@ namespace PrineRio.Helpers
 
                 i = j;
                 j++;
-            }
-
-            if (list.Count > 0)
-            {
-                list[count - 1].Width = 1;
             }
 
             return Task.FromResult(new ObservableCollection<AppointmentInfo>(list));

@@ -14,7 +14,7 @@ namespace PrineRio.ViewModels
         public bool IsIncremental { get; set; }
         public string PstFilePath;
         public ObservableCollection<TreeNode> Nodes;
-        public List<(MapiMessage msg, string folderPath)> Messages = new();
+        public List<(MapiMessage msg, string entryId)> Messages = new();
         public bool IsSelectedExport { get; set; }
         public string DestinationPath { get; set; }
         public bool IsDateFilterChecked { get; set; }
@@ -52,7 +52,7 @@ namespace PrineRio.ViewModels
             IsIncremental = isIncremental;
         }
 
-        public ExportProgressViewModel(string pstFilePath, List<(MapiMessage msg, string folderPath)> messages, string destinationPath)
+        public ExportProgressViewModel(string pstFilePath, List<(MapiMessage msg, string entryId)> messages, string destinationPath)
         {
             this.PstFilePath = pstFilePath;
             this.Messages = messages;

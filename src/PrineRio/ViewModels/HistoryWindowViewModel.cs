@@ -26,6 +26,13 @@ namespace PrineRio.ViewModels
         [ObservableProperty]
         public bool isLoading;
 
+        public HistoryWindowViewModel()
+        {
+            HistoryCollection = new ObservableCollection<HistoryInfo>();
+            TFolders = ImmutableHashSet.Create("Contacts", "Calendar", "Tasks", "Notes", "Journal", "Local Failures", "Quick Step Settings",
+                "RSS Feeds", "Sync Issues", "Yammer Root", "Conflicts", "Server Failures", "Clutter", "Conversation Action Settings", "Files", "PersonMetadata");
+        }
+
         [RelayCommand]
         public async Task OpenInFileExplorer(string path)
         {
@@ -121,7 +128,7 @@ namespace PrineRio.ViewModels
 
            string appFolder = Path.Combine(
                                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                "NordeLix PST to IMAP Migration Tool"
+                                "NordeLix PST To IMAP Migration Tool"
                             );
 
             if (!Directory.Exists(appFolder))
@@ -192,7 +199,7 @@ namespace PrineRio.ViewModels
             int success = 0, skipped = 0, failed = 0;
 
             // SAFE isolated IncrementalHelper instance
-            using (var helper = new IncrementalHelper(dbFolderPath, loadExistingLog: true))
+            using (var helper = new IncrementalHelper(dbFolderPath, readOnly: true))
             {
                 pstPath = helper.PstFilePath ?? "Unknown";
                 userEmail = helper.UserEmail ?? "Unknown";

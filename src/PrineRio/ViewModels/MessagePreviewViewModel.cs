@@ -4,7 +4,6 @@ using PrineRio.Models;
 using Aspose.Email.Mapi;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Extensions.DependencyInjection;
 using PrineRio.Services;
 
 

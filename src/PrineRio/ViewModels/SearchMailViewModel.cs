@@ -96,7 +96,7 @@ public partial class SearchMailViewModel : ViewModelBase
 
                 var messageInfos = query != null ? folder.GetContents(query) : folder.GetContents();
 
-                foreach (MessageInfo message in messageInfos)
+                foreach (var message in messageInfos)
                 {
                     token.ThrowIfCancellationRequested();
 

@@ -139,7 +139,7 @@ public partial class HistoryWindow : Window
             {
                 token.ThrowIfCancellationRequested();
 
-                var serverFolder = history.ImapMigrationHelper.EnsureFolderExistsSafe(failedEntries[0].FolderPath);
+                var serverFolder = history.ImapMigrationHelper.EnsureFolderExistsSafe(failedEntries[0].folderId);
                 await history.ImapMigrationHelper.SelectFolderSafeAsync(serverFolder.Name, token);
                 history.ImapMigrationHelper.ConfigureImapClientForAsync();
 

@@ -451,6 +451,7 @@ public partial class MailView : UserControl
             viewModel.IsUnreadChecked = false;
             viewModel.IsHasAttachmentsChecked = false;
             viewModel.LoadIndex = 0;
+            viewModel.FilteredMessages.Clear();
             await viewModel.LoadMoreCommand();
         }
     }

@@ -29,9 +29,14 @@ public partial class ProgressWindow : Window
     public string? Error { get; set; }
 
     private ImmutableHashSet<string> TFolders;
-    private HardwareID hwid;
+    private HardwareID hwid = new();
     private CancellationTokenSource? cts;
     private IncrementalHelper? _tracker;
+
+    public ProgressWindow()
+    {
+        InitializeComponent();
+    }
 
     private async void CloseButton_Click(object sender, RoutedEventArgs e)
     {
@@ -171,8 +176,8 @@ public partial class ProgressWindow : Window
     {
         foreach (var node in viewModel.Nodes)
         {
-            using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
-            logWriter.WriteLine($"{DateTime.Now.ToString()}:: [ Migrating {Path.GetFileName(node.File)} to {viewModel.ImapClient.Username} ]");
+            using (var logWriter = new StreamWriter(viewModel.LogFilePath, true))
+                logWriter.WriteLine($"{DateTime.Now.ToString()}:: [ Migrating {Path.GetFileName(node.File)} to {viewModel.ImapClient.Username} ]");
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
@@ -294,6 +299,7 @@ public partial class ProgressWindow : Window
                                             passesDateFilter = false;
 
                                             Interlocked.Increment(ref skipped);
+                                            tracker.MarkAsProcessed(entryId, "K", node.FullPath);
                                         }
                                     }
 

@@ -5,6 +5,7 @@ using Avalonia.Media;
 using PrineRio.Helpers;
 using PrineRio.Services;
 using PrineRio.ViewModels;
+using PrineRio.Views;
 using System;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
@@ -188,7 +189,7 @@ namespace PrineRio
                                 var cred = CredentialHelper.GetCredential(textBoxEmail.Text);
                                 if(cred is not null)
                                 {
-                                    password = cred.Value.password;
+                                    password = cred.Value.Password;
                                 }
                             }
 

@@ -3,9 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls.Shapes;
-using PrineRio.DataServices;
 using PrineRio.Helpers;
-using PrineRio.Messengers;
 using Aspose.Email.Storage.Pst;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PrineRio.Models;
@@ -73,9 +71,9 @@ namespace PrineRio.ViewModels
         {
             var filteredItems = Contacts.
                 Where(p => (p.FullName.Contains(FilterText, StringComparison.OrdinalIgnoreCase) ||
-                            (p.Mobile != null && p.Mobile.Contains(FilterText, StringComparison.OrdinalIgnoreCase)) ||
-                            (p.Business != null && p.Business.Contains(FilterText, StringComparison.OrdinalIgnoreCase)) ||
-                            (p.Home != null && p.Home.Contains(FilterText, StringComparison.OrdinalIgnoreCase)) ||
+                            (p.MobilePhone != null && p.MobilePhone.Contains(FilterText, StringComparison.OrdinalIgnoreCase)) ||
+                            (p.BusinessPhone != null && p.BusinessPhone.Contains(FilterText, StringComparison.OrdinalIgnoreCase)) ||
+                            (p.HomePhone != null && p.HomePhone.Contains(FilterText, StringComparison.OrdinalIgnoreCase)) ||
                             (p.Email != null && p.Email.Contains(FilterText, StringComparison.OrdinalIgnoreCase)) ||
                             (p.Company != null && p.Company.Contains(FilterText, StringComparison.OrdinalIgnoreCase)))).
                 OrderBy(p => p.FullName).

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Microsoft.Extensions.DependencyInjection;
 using PrineRio.Helpers;
 using PrineRio.Models;
 using PrineRio.Services;
@@ -86,7 +85,6 @@ namespace PrineRio.ViewModels
             await dayViewModel?.UpdateCalendar();
             await weekViewModel?.UpdateCalendar();
             await monthViewModel?.UpdateCalendar();
-            listViewModel?.Calendars.Clear();
             listViewModel?.UpdateCalendar();
         }
 

@@ -1,5 +1,4 @@
 using Avalonia.Controls.Shapes;
-using PrineRio.DataServices;
 using PrineRio.Helpers;
 using PrineRio.Models;
 using PrineRio.Services;
@@ -7,7 +6,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
-using PrineRio.Messengers;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.Messaging;
 using Aspose.Email.Storage.Pst;

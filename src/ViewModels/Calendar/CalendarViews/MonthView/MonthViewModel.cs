@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.Immutable;
 using System.Threading.Tasks;
-using PrineRio.ConstantsData;
 using PrineRio.Helpers;
 using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;
@@ -87,7 +86,7 @@ namespace PrineRio.ViewModels
                 // Raise events based on the value of IsOffcanvasOpen
                 if (IsOffcanvasOpen)
                 {
-                    OffcanvasOpened?.Invoke(this, new CustomEventArgs { Message = "Offcanvas opened in Month View." });
+                    OffcanvasOpened?.Invoke(this, new CustomEventArgs { Message = "Offcanvas opened in Month View.", IsOpened = true });
                 }
                 else
                 {
@@ -101,6 +100,12 @@ namespace PrineRio.ViewModels
 
         public override async Task UpdateCalendar()
         {
+            var selectedNode = CalendarViewModel.SelectedNode;
+            Dictionary<string, List<MapiCalendar>> calendarDictionary = new Dictionary<string, List<MapiCalendar>>();
+            if (selectedNode != null && selectedNode.EntryIdString != null)
+            {
+                calendarDictionary = await PSTHelper.FetchCalendarItemsForDateAsync(selectedNode.File, selectedNode.EntryIdString);
+            }
             CalendarDays.Clear();
             CurrentMonthYear = CurrentDate.ToString("MMMM, yyyy");
             var firstDayOfMonth = new DateTime(CurrentDate.Year, CurrentDate.Month, 1);
@@ -110,12 +115,6 @@ namespace PrineRio.ViewModels
             for (var date = firstDayOfMonth.AddDays(-(int)firstDayOfMonth.DayOfWeek); date < firstDayOfMonth; date = date.AddDays(1))
             {
                 CalendarDays.Add(new CalendarDay { Date = date });
-            }
-            var selectedNode = CalendarViewModel.SelectedNode;
-            Dictionary<string, List<MapiCalendar>> calendarDictionary = new Dictionary<string, List<MapiCalendar>>();
-            if (selectedNode != null && selectedNode.EntryIdString != null)
-            {
-                calendarDictionary = await PSTHelper.FetchCalendarItemsForDateAsync(selectedNode.File, selectedNode.EntryIdString);
             }
             // Add days for the current month
             for (var date = firstDayOfMonth; date <= lastDayOfMonth; date = date.AddDays(1))
@@ -188,6 +187,11 @@ namespace PrineRio.ViewModels
             }
 
             return isOccurrence;
+        }
+
+        private static bool DoesDateOccurOnRecurrence(MapiCalendarRecurrencePattern pattern, DateTime start, DateTime date)
+        {
+            return date.Date >= start.Date && date.Date <= pattern.EndDate.Date;
         }
 
         private void AddRandomEvents(CalendarDay day)

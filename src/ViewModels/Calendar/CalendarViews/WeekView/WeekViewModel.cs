@@ -3,7 +3,6 @@ using PrineRio.Models;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
-using PrineRio.ConstantsData;
 using Avalonia.Controls;
 using System.Threading.Tasks;
 using Aspose.Email.Mapi;
@@ -64,7 +63,6 @@ namespace PrineRio.ViewModels
 
         public override async Task UpdateCalendar()
         {
-            CalendarDays.Clear();
             var selectedNode = CalendarViewModel.SelectedNode;
             Dictionary<string, List<MapiCalendar>> calendarDictionary = new Dictionary<string, List<MapiCalendar>>();
 
@@ -73,6 +71,7 @@ namespace PrineRio.ViewModels
                 calendarDictionary = await PSTHelper.FetchCalendarItemsForDateAsync(selectedNode.File, selectedNode.EntryIdString);
             }
 
+            CalendarDays.Clear();
             DateTime startOfWeek = CurrentDate.StartOfWeek(DayOfWeek.Sunday);
 
             for (int i = 0; i < 7; i++)

@@ -1,0 +1,10 @@
+namespace PrineRio.Helpers.Enums
+{
+    public enum DialogResult
+    {
+        None,
+        Ok,
+        Cancel,
+        Error
+    }
+}

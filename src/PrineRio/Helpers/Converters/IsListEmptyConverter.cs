@@ -1,0 +1,21 @@
+using Avalonia.Data.Converters;
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Linq;
+
+namespace PrineRio.Helpers.Converters
+{
+    public class IsListEmptyConverter : IValueConverter
+    {
+        public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return !(value is IEnumerable list && list.Cast<object>().Any());
+        }
+
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using Avalonia.Controls;
+using Aspose.Email.Storage.Pst;
+using PrineRio.Models;
+using PrineRio.ViewModels;
+using System.IO;
+
+namespace PrineRio.Views
+{
+    public partial class TaskView : UserControl
+    {
+        public TaskView()
+        {
+            InitializeComponent();
+        }
+
+        private void TreeView_SelectionChanged(object? sender, SelectionChangedEventArgs e)
+        {
+            if (this.DataContext is TaskViewModel vm)
+            {
+                vm.Tasks.Clear();
+                vm.FilteredTasks.Clear();
+                vm.SelectedTask = null;
+                if (TasksFolderTree.SelectedItem is TreeNode node && !string.IsNullOrEmpty(node.EntryIdString))
+                {
+                    using var stream = File.Open(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    using var pstReader = PersonalStorage.FromStream(stream);
+                    var folder = pstReader.GetFolderById(node.EntryIdString);
+                    foreach (var msg in folder.EnumerateMapiMessages())
+                    {
+                        vm.Tasks.Add(TaskInfo.FromMapiMessage(msg));
+                    }
+                }
+                vm.UpdateTasks();
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(PrineRio.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrineRio.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
