@@ -140,7 +140,7 @@ namespace PrineRio.ViewModels
 
         partial void OnIsReadCheckedChanged(bool value)
         {
-            if (IsUnreadChecked)
+            if (value && IsUnreadChecked)
             {
                 IsUnreadChecked = false;
             }
@@ -148,7 +148,7 @@ namespace PrineRio.ViewModels
 
         partial void OnIsUnreadCheckedChanged(bool value)
         {
-            if (IsReadChecked)
+            if (value && IsReadChecked)
             {
                 IsReadChecked = false;
             }

@@ -195,6 +195,7 @@ public partial class CalendarView : UserControl
                 if (_lastSelectedDate != selectedDate)
                 {
                     _lastSelectedDate = selectedDate;
+                    viewModel.CalendarDate = selectedDate;
                     var dayToday = viewModel.DayView!.DataContext as CalendarViewBase;
                     if (dayToday is not null)
                     {

@@ -144,8 +144,10 @@ namespace PrineRio.Helpers
 
 
                 int start = i;
-                while (j < count && list[i].EndDate > list[j].StartDate)
+                var end = list[i].EndDate;
+                while (j < count && end > list[j].StartDate)
                 {
+                    if (list[j].EndDate > end) end = list[j].EndDate;
                     i = j;
                     j++;
                 }

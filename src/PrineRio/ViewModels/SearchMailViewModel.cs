@@ -177,16 +177,16 @@ public partial class SearchMailViewModel : ViewModelBase
     public MailQuery CreateCombinedQuery()
     {
         var fromAddresses = !string.IsNullOrEmpty(From)
-       ? From.Trim(';', ' ').Split(';')
+       ? From.Trim(';', ' ').Split(';', StringSplitOptions.TrimEntries)
        : Array.Empty<string>();
 
 
         var toAddresses = !string.IsNullOrEmpty(To)
-       ? To.Trim(';', ' ').Split(';')
+       ? To.Trim(';', ' ').Split(';', StringSplitOptions.TrimEntries)
        : Array.Empty<string>();
 
         var searchWords = !string.IsNullOrEmpty(HasWords)
-       ? HasWords.Trim(',', ' ', ';').Split(',')
+       ? HasWords.Trim(',', ' ', ';').Split(',', StringSplitOptions.TrimEntries)
        : Array.Empty<string>();
 
         var builder = new PersonalStorageQueryBuilder();

@@ -481,6 +481,7 @@ public partial class MailView : UserControl
         }
         catch (Exception exception)
         {
+            (mainWindow.DataContext as MainWindowViewModel)?.PstFilePaths.Remove(pstFilePath);
             await MessageBox.ShowAsync(mainWindow, exception.Message, "Error", false, "OK");
         }
     }

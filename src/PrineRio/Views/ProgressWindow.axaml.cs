@@ -188,7 +188,7 @@ public partial class ProgressWindow : Window
             using FileStream srcStram = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
             using Aspose.Email.Storage.Pst.PersonalStorage PST = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(srcStram);
 
-            foreach (var folderNode in node.Nodes)
+            foreach (var folderNode in node.IsRootNode ? node.Nodes : [node]) // a folder's own menu migrates that folder
             {
                 if (token.IsCancellationRequested)
                     token.ThrowIfCancellationRequested();

@@ -124,7 +124,7 @@ public class MailTests
         var filters = QuickFilters(mail);
         Check(filters, "Unread");
         await Shows(mail, "Lunch on Friday");
-        filters.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); // Clear filters
+        filters.OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); // Clear filters
         await Shows(mail, "Quarterly report", "Lunch on Friday", "Café menu ünïcode");
     }
 
@@ -136,8 +136,10 @@ public class MailTests
         var filters = QuickFilters(mail);
         Check(filters, "Has attachments");
         await Shows(mail, "Quarterly report");
-        filters.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        filters.OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Shows(mail, "Quarterly report", "Lunch on Friday", "Café menu ünïcode");
         Check(filters, "Unread");
+        await Shows(mail, "Lunch on Friday");
         Check(filters, "Read"); // read and unread exclude each other
         await Shows(mail, "Quarterly report", "Café menu ünïcode");
         Assert.False(filters.OfType<CheckBox>().First(c => c.Content as string == "Unread").IsChecked);
@@ -152,7 +154,7 @@ public class MailTests
         model.SelectedNode = model.Nodes[0].Nodes[0].Nodes.Single(n => n.Name == "Newsletters");
         await Until(() => Subjects(mail).Length == 20 ? mail : null, 10);
         Assert.Equal("Newsletter 20", Subjects(mail)[19]);
-        Click(mail, "Load 20 more");
+        mail.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Load 20 more").Command.Execute(null);
         await Until(() => Subjects(mail).Length == 25 ? mail : null, 10);
         await model.LoadMoreCommandCommand.ExecuteAsync(null); // nothing left: no repeats
         Assert.Equal(Enumerable.Range(1, 25).Select(i => $"Newsletter {i:00}"), Subjects(mail));
@@ -192,7 +194,7 @@ public class MailTests
         var window = await Start(notPst);
         var box = await Until(() => window.OwnedWindows.OfType<MessageBox>().FirstOrDefault());
         Assert.Equal("Error", box.Title);
-        Assert.NotEmpty(await Message(window));
+        Assert.Equal("The file \"notes.pst\" is not a PST or OST file.", await Message(window));
         Assert.All(Roots(window), Assert.Empty);
 
         Picker.Answer(window, Pst);

@@ -75,7 +75,7 @@ public static class Program
     {
         Render();
         return control.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible)
-            .Select(t => t.Inlines?.Count > 0 ? string.Join(" ", t.Inlines.OfType<Run>().Select(r => r.Text)) : t.Text)
+            .Select(t => t.Inlines?.Count > 0 ? string.Concat(t.Inlines.OfType<Run>().Select(r => r.Text)) : t.Text)
             .Where(t => !string.IsNullOrEmpty(t)).ToList();
     }
 }

@@ -38,10 +38,11 @@ internal static class Ui
     public static TreeNode Node(IEnumerable<TreeNode> nodes, string fullPath) =>
         nodes.Select(n => n.FullPath == fullPath ? n : Node(n.Nodes, fullPath)).FirstOrDefault(n => n != null);
 
-    public static void Fill(Window window, string password = ImapServer.Password)
+    // Types the test account into a window's email, password, server and port boxes.
+    public static void Fill(Window window)
     {
         window.FindControl<TextBox>("textBoxEmail").Text = ImapServer.User;
-        window.FindControl<TextBox>("textBoxPassword").Text = password;
+        window.FindControl<TextBox>("textBoxPassword").Text = ImapServer.Password;
         window.FindControl<TextBox>("imapServer").Text = ImapServer.Host;
         window.FindControl<TextBox>("imapPort").Text = ImapServer.Port;
     }
@@ -49,6 +50,7 @@ internal static class Ui
     // The migration window as the mail view's Migrate button opens it, with the account filled in and a log folder chosen.
     public static ExportWindow Export(ObservableCollection<TreeNode> nodes, string logs)
     {
+        // ExportWindowViewModel is internal to the program: made here as MailView.MigrateButton_Click makes it.
         var options = Activator.CreateInstance(typeof(ExportWindow).Assembly.GetType("PrineRio.ViewModels.ExportWindowViewModel"), nodes);
         var window = new ExportWindow { DataContext = options };
         window.Show();
