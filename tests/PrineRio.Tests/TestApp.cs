@@ -3,6 +3,7 @@ using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(PrineRio.Tests.TestApp))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace PrineRio.Tests;
 
