@@ -111,7 +111,7 @@ public class ImapServerFinder
         if (!string.IsNullOrEmpty(knownProvider))
             return knownProvider;
 
-        string autodiscoverResult = await CheckAutodiscoverAsync(domain, emailAddress);
+        string autodiscoverResult = await CheckDnsAutodiscoverAsync(domain);
         if (!string.IsNullOrEmpty(autodiscoverResult))
             return autodiscoverResult;
 

@@ -8,7 +8,7 @@ public class IncrementalHelper : IDisposable
     private RocksDb _dbMigratedMessages;
     private RocksDb _dbSkippedMessages;
     private RocksDb _dbFailedMessages;
-    private readonly List<RocksDb> _earlierMigratedMessages = new();
+    private readonly List<RocksDb> _earlierMigratedMessages = new List<RocksDb>();
 
     private bool _disposed;
 
@@ -65,11 +65,24 @@ public class IncrementalHelper : IDisposable
         UserEmail = userEmail;
         LogFilePath = logFilePath;
 
-        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NordeLix PST To IMAP Migration Tool");
+        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "NordeLix PST To IMAP Migration Tool");
+
         // Earlier migrations of this PST to this account: what they migrated counts as migrated (incremental runs skip it).
-        foreach (var earlier in Directory.Exists(root) ? Directory.GetDirectories(root) : [])
-            if (File.Exists(Path.Combine(earlier, "info.txt")) && File.ReadLines(Path.Combine(earlier, "info.txt")).Take(2).SequenceEqual([pstFilePath, userEmail]))
-                try { _earlierMigratedMessages.Add(RocksDb.OpenReadOnly(new DbOptions(), Path.Combine(earlier, "success.db"), false)); } catch { }
+        if (Directory.Exists(root))
+        {
+            foreach (string earlierFolder in Directory.GetDirectories(root))
+            {
+                string infoPath = Path.Combine(earlierFolder, "info.txt");
+                if (File.Exists(infoPath) && File.ReadLines(infoPath).Take(2).SequenceEqual(new[] { pstFilePath, userEmail }))
+                {
+                    try
+                    {
+                        _earlierMigratedMessages.Add(RocksDb.OpenReadOnly(new DbOptions(), Path.Combine(earlierFolder, "success.db"), false));
+                    }
+                    catch { }
+                }
+            }
+        }
 
         string folder = Path.Combine(root, $"{Guid.NewGuid().ToString("N")}");
 
@@ -239,7 +252,13 @@ public class IncrementalHelper : IDisposable
         catch { }
 
         foreach (var db in _earlierMigratedMessages)
-            try { db.Dispose(); } catch { }
+        {
+            try
+            {
+                db.Dispose();
+            }
+            catch { }
+        }
 
         _dbMigratedMessages = null!;
         _dbFailedMessages = null!;

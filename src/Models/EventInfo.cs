@@ -1,5 +1,4 @@
 using Aspose.Email.Mapi;
-using System;
 
 namespace PrineRio.Models
 {
@@ -8,8 +7,6 @@ namespace PrineRio.Models
         public string Subject { get; set; }
         public string Location { get; set; }
         public string Body { get; set; }
-        public DateTime StartDate { get; set; }
-        public DateTime EndDate { get; set; }
 
         public static EventInfo FromMapiCalendar(MapiCalendar calendar)
         {
@@ -18,8 +15,6 @@ namespace PrineRio.Models
                 Subject = calendar.Subject,
                 Location = calendar.Location,
                 Body = calendar.Body,
-                StartDate = calendar.StartDate,
-                EndDate = calendar.EndDate,
             };
         }
     }

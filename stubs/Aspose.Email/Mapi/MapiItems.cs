@@ -34,8 +34,6 @@ namespace Aspose.Email.Mapi
     public class MapiContact : IMapiMessageItem
     {
         public string DisplayName { get; internal set; }
-        public string GivenName { get; internal set; }
-        public string Surname { get; internal set; }
         public string CompanyName { get; internal set; }
         public string JobTitle { get; internal set; }
         public string HomePhone { get; internal set; }

@@ -151,8 +151,6 @@ namespace Aspose.Email.Storage.Pst
                 return new MapiContact
                 {
                     DisplayName = p.String(0x3001) ?? message.Subject,
-                    GivenName = p.String(0x3A06),
-                    Surname = p.String(0x3A11),
                     CompanyName = p.String(0x3A16),
                     JobTitle = p.String(0x3A17),
                     HomePhone = p.String(0x3A09),
