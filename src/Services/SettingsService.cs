@@ -16,7 +16,7 @@ namespace PrineRio.Services
         public SettingsService()
         {
             var appDataPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             Application.Current.Name ?? "NordeLix PST Password Remover");
 
             Directory.CreateDirectory(appDataPath);

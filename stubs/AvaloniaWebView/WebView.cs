@@ -46,14 +46,21 @@ namespace AvaloniaWebView
                 return string.Empty;
             var text = Regex.Replace(html, @"<(head|script|style|title)\b[^>]*>.*?</\1\s*>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             text = Regex.Replace(text, @"<!--.*?-->", "", RegexOptions.Singleline);
-            text = Regex.Replace(text, @"\s+", " ");
+            // The text inside <pre> keeps its white space and line breaks; the rest flows as HTML does.
+            var parts = Regex.Split(text, @"(<pre\b[^>]*>.*?</pre\s*>)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return string.Concat(parts.Select((part, i) => i % 2 == 1 ? Decode(part) : Flow(part))).Trim();
+        }
+
+        private static string Flow(string html)
+        {
+            var text = Regex.Replace(html, @"\s+", " ");
             text = Regex.Replace(text, @"<br\b[^>]*>", "\n", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"</?(p|div|tr|li|h[1-6]|table|ul|ol|blockquote)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"<[^>]*>", "");
-            text = WebUtility.HtmlDecode(text).Replace('\u00A0', ' ');
+            text = Decode(text);
             text = Regex.Replace(text, @"[ \t]*\n[ \t]*", "\n");
-            text = Regex.Replace(text, @"\n{3,}", "\n\n");
-            return text.Trim();
+            return Regex.Replace(text, @"\n{3,}", "\n\n");
         }
+
+        private static string Decode(string html) => WebUtility.HtmlDecode(Regex.Replace(html, @"<[^>]*>", "")).Replace('\u00A0', ' ');
     }
 }

@@ -17,7 +17,7 @@ namespace CredentialManagement
     public class Credential
     {
         private static readonly string StoreFile = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CredentialManagement", "credentials.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "CredentialManagement", "credentials.json");
 
         public string Target { get; set; }
         public string Username { get; set; }

@@ -127,7 +127,7 @@ namespace PrineRio.ViewModels
             HistoryCollection.Clear();
 
            string appFolder = Path.Combine(
-                                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                                 "NordeLix PST To IMAP Migration Tool"
                             );
 

@@ -102,7 +102,7 @@ public partial class SearchMailViewModel : ViewModelBase
 
                     var msg = PST.ExtractMessage(message);
 
-                    bool dateMatch = (StartDate != null && EndDate != null) ? msg.DeliveryTime >= StartDate.Value && msg.DeliveryTime <= EndDate.Value : true;
+                    bool dateMatch = (StartDate != null && EndDate != null) ? msg.DeliveryTime.Date >= StartDate.Value.Date && msg.DeliveryTime.Date <= EndDate.Value.Date : true;
 
                     bool attachmentsMatch = !IsHasAttachmentChecked || msg.Attachments.Any(a => a.IsInline == false);
 

@@ -191,8 +191,12 @@ public partial class MailView : UserControl
                 viewModel.IsUnreadChecked = false;
                 viewModel.IsHasAttachmentsChecked = false;
 
-                // Clear search settings
-                viewModel.FilterText = "";
+                // Clear search settings (a filter text being cleared reloads the list itself)
+                if (viewModel.FilterText != "")
+                {
+                    viewModel.FilterText = "";
+                    return;
+                }
 
                 // Populate first 20 mail items into list view
                 await viewModel.LoadMoreCommand();
@@ -544,24 +548,39 @@ public partial class MailView : UserControl
         if (calendarViewModel != null)
         {
             calendarViewModel.Nodes.Clear();
+            calendarViewModel.SelectedNode = null;
+            (calendarViewModel.ListView.DataContext as ListViewModel)?.Calendars.Clear();
+            await calendarViewModel.UpdateCalendar();
         }
 
         var contactViewModel = mainViewModel.ContactView;
         if (contactViewModel != null)
         {
             contactViewModel.Nodes.Clear();
+            contactViewModel.SelectedNode = null;
+            contactViewModel.Contacts.Clear();
+            contactViewModel.FilteredContacts.Clear();
+            contactViewModel.SelectedContact = null;
         }
 
         var taskViewModel = mainViewModel.TaskView;
         if (taskViewModel != null)
         {
             taskViewModel.Nodes.Clear();
+            taskViewModel.SelectedNode = null;
+            taskViewModel.Tasks.Clear();
+            taskViewModel.FilteredTasks.Clear();
+            taskViewModel.SelectedTask = null;
         }
 
         var noteViewModel = mainViewModel.NoteView;
         if (noteViewModel != null)
         {
             noteViewModel.Nodes.Clear();
+            noteViewModel.SelectedNode = null;
+            noteViewModel.Notes.Clear();
+            noteViewModel.FilteredNotes.Clear();
+            noteViewModel.SelectedNote = null;
         }
     }
 

@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using PrineRio.Models;
+using PrineRio.ViewModels;
 using PrineRio.Views;
 using Xunit;
 using static PrineRio.Tests.Jobs.Program;
@@ -74,6 +75,9 @@ public class MailTests
         Assert.Contains("report.txt", shown);
         Assert.Contains(shown, t => t.Contains("Please find the Q1 report attached. Revenue is up 4%."));
 
+        list.SelectedIndex = 1; // a plain-text body keeps its line breaks
+        Assert.Contains("Hi Bob,\r\n\r\nLunch on Friday at noon? Dave is coming too.\r\n\r\nCarol", Texts(mail));
+
         list.SelectedIndex = 2;
         shown = Texts(mail).Except(Texts(list)).ToList();
         Assert.Contains("Eve Adams <eve@example.net>", shown);
@@ -126,6 +130,16 @@ public class MailTests
         await Shows(mail, "Lunch on Friday");
         filters.OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); // Clear filters
         await Shows(mail, "Quarterly report", "Lunch on Friday", "Café menu ünïcode");
+
+        // Choosing another folder clears the filter text and lists that folder once.
+        search.Text = "alice";
+        await Shows(mail, "Quarterly report");
+        var model = window.Model().MailView;
+        model.SelectedNode = model.Nodes[0].Nodes[0].Nodes.Single(n => n.Name == "Projects");
+        await Shows(mail, "Kickoff notes", "Milestone 2");
+        await Task.Delay(500);
+        Assert.Equal(["Kickoff notes", "Milestone 2"], Subjects(mail));
+        Assert.Equal("", search.Text);
     }
 
     [AvaloniaFact]
@@ -180,10 +194,25 @@ public class MailTests
         await Until(() => window.Model().NoteView.Nodes.Count == 1 ? window : null);
         Assert.All(Roots(window), roots => Assert.Equal(["Archive"], roots));
 
+        var model = window.Model();
+        var calendarList = (ListViewModel)model.CalendarView.ListView.DataContext;
+        Assert.NotEmpty(calendarList.FilteredCalendars);
+        Assert.NotEmpty(model.ContactView.FilteredContacts);
+        Assert.NotEmpty(model.TaskView.FilteredTasks);
+        Assert.NotEmpty(model.NoteView.FilteredNotes);
+
         Click(window.View<MailView>(), "Clear");
         await Until(() => window.Model().NoteView.Nodes.Count == 0 ? window : null);
         Assert.All(Roots(window), Assert.Empty);
         Assert.Empty(Subjects(mail));
+        // The closed files' items are gone from the other views too.
+        Assert.Empty(calendarList.FilteredCalendars);
+        Assert.Empty(model.ContactView.FilteredContacts);
+        Assert.Null(model.ContactView.SelectedContact);
+        Assert.Empty(model.TaskView.FilteredTasks);
+        Assert.Null(model.TaskView.SelectedTask);
+        Assert.Empty(model.NoteView.FilteredNotes);
+        Assert.Null(model.NoteView.SelectedNote);
     }
 
     [AvaloniaFact]

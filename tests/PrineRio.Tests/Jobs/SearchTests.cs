@@ -42,7 +42,7 @@ public class SearchTests
 
         var dates = search.GetVisualDescendants().OfType<DatePicker>().ToList();
         dates[0].SelectedDate = new DateTimeOffset(2024, 5, 1, 0, 0, 0, TimeSpan.Zero);
-        dates[1].SelectedDate = new DateTimeOffset(2024, 12, 31, 0, 0, 0, TimeSpan.Zero);
+        dates[1].SelectedDate = new DateTimeOffset(2024, 5, 20, 0, 0, 0, TimeSpan.Zero); // the To date's own day counts
         await Search(search);
         Assert.Equal(["Milestone 2"], Found(model));
 
