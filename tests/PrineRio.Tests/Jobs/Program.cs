@@ -22,18 +22,20 @@ public static class Program
         await new SettingsService().SaveLastOpenedFilePathAsync(lastFile ?? Pst);
         var window = await Launch();
         window.OwnedWindows.OfType<OnlineLicenseWindow>().Single().Close();
-        if (lastFile == null)
-            await Until(() => window.Model().MailView.HasMessages ? window : null);
+        if (lastFile == null) // the file is open in all five views
+            await Until(() => window.Model().MailView.HasMessages && window.Model().NoteView.Nodes.Count == 1 ? window : null);
         return window;
     }
 
-    // Shows the main window and waits for the licence window it offers while unlicensed.
+    // Shows the main window and waits for the licence window it offers while unlicensed, and for the mail view's settings read.
     public static async Task<MainWindow> Launch()
     {
-        var window = new MainWindow { DataContext = new MainWindowViewModel(new PSTDataService(), new SettingsService()) };
+        var settings = new Settings();
+        var window = new MainWindow { DataContext = new MainWindowViewModel(new PSTDataService(), settings) };
         App.TopLevel = window;
         window.Show();
         await Until(() => window.OwnedWindows.OfType<OnlineLicenseWindow>().FirstOrDefault());
+        settings.Finish(1);
         return window;
     }
 
@@ -47,8 +49,10 @@ public static class Program
     private static Control Tab(MainWindow window, int index)
     {
         var tabs = (TabControl)window.Content;
+        var settings = (Settings)window.Model().MailView._settingsService;
+        var reads = settings.Reads + (index == 0 && tabs.SelectedIndex != 0 ? 1 : 0); // the mail view reads the settings each time it is shown
         tabs.SelectedIndex = index;
-        Render();
+        settings.Finish(reads);
         return (Control)((TabItem)tabs.Items[index]).Content;
     }
 
@@ -77,6 +81,33 @@ public static class Program
         return control.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible)
             .Select(t => t.Inlines?.Count > 0 ? string.Concat(t.Inlines.OfType<Run>().Select(r => r.Text)) : t.Text)
             .Where(t => !string.IsNullOrEmpty(t)).ToList();
+    }
+}
+
+// The program's settings service, counting the reads that the mail view starts, so that a test can let them finish before its next click.
+public class Settings : ISettingsService
+{
+    private readonly SettingsService _settings = new();
+    private Task _read = Task.CompletedTask;
+
+    public int Reads { get; private set; }
+
+    public Task<string> GetLastOpenedFilePathAsync()
+    {
+        Reads++;
+        var read = _settings.GetLastOpenedFilePathAsync();
+        _read = read;
+        return read;
+    }
+
+    public Task SaveLastOpenedFilePathAsync(string filePath) => _settings.SaveLastOpenedFilePathAsync(filePath);
+
+    // Runs the program's queued work until that many reads are made and done, with what the mail view does with their answer.
+    public void Finish(int reads)
+    {
+        while (Reads < reads || !_read.IsCompleted)
+            Dispatcher.UIThread.RunJobs();
+        Program.Render();
     }
 }
 
