@@ -170,7 +170,8 @@ public partial class HistoryLoginWindow : Window
                                 pass = testPass.Value.Item2;
                             }
                         }
-                        textBoxPassword.Text = pass;
+                        if (string.IsNullOrEmpty(textBoxPassword.Text)) // a typed password is kept
+                            textBoxPassword.Text = pass;
                         viewModel.IsFinding = true;
                         viewModel.IsLoading = true;
                         viewModel.LoadingMessage = "Fetching Imap server address...";

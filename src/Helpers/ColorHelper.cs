@@ -81,7 +81,7 @@ namespace PrineRio.Helpers
                 {
                     foreach (var key in dictionary)
                     {
-                        if (key.Key is string keyString && dictionary.TryGetResource(keyString, Application.Current.ActualThemeVariant, out var brush) && brush is SolidColorBrush solidBrush)
+                        if (key.Key is string keyString && fluentTheme.Resources.TryGetResource(keyString, Application.Current.ActualThemeVariant, out var brush) && brush is SolidColorBrush solidBrush) // the active theme's brush
                         {
                             systemColors[keyString] = solidBrush;
                         }

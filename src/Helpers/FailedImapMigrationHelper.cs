@@ -178,9 +178,15 @@ namespace PrineRio.Helpers
                     await MaybeRotateClientOnQuotaAsync(token, current);
                     return true;
                 }
-                catch (OperationCanceledException) when (attemptCts.IsCancellationRequested && !token.IsCancellationRequested)
+                catch (OperationCanceledException ex) when (attemptCts.IsCancellationRequested && !token.IsCancellationRequested)
                 {
                     await TryReconnectAsync(token);
+                    if (++attempt >= 3)
+                    {
+                        using var writer = new StreamWriter(history.LogFilePath, true);
+                        writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
+                        return false;
+                    }
                 }
                 catch (OperationCanceledException)
                 {

@@ -64,8 +64,10 @@ namespace PrineRio.Models
             EntryIdString = entryIdString;
             Count = count;
             Nodes = subNodes;
+            FolderType = "";
             IsIconVisible = isIconVisible;
             IsCountVisible = isCountVisible;
+            IconName = iconName;
             if (Application.Current.TryFindResource(iconName, out var icon))
             {
                 Icon = (StreamGeometry)icon;

@@ -49,6 +49,9 @@ namespace PrineRio.ViewModels
 
         public int LoadIndex { get; set; } = 0;
 
+        private readonly System.Threading.SemaphoreSlim _filterLock = new(1, 1);
+        private int _filterVersion;
+
         [ObservableProperty]
         private string _filterText = "";
 
@@ -165,10 +168,10 @@ namespace PrineRio.ViewModels
         public async Task ClearFiltersCommand(object? sender)
         {
             FilterText = "";
-            FilterRead = false;
-            FilterUnread = false;
-            FilterHasAttachments = false;
-            await LoadMoreCommand();
+            IsReadChecked = false;
+            IsUnreadChecked = false;
+            IsHasAttachmentsChecked = false;
+            await FilterMessages();
         }
 
         [RelayCommand]
@@ -176,12 +179,12 @@ namespace PrineRio.ViewModels
         {
             if (SelectedNode == null || string.IsNullOrEmpty(SelectedNode.EntryIdString)) return;
 
-            // Open PST file
-            using var fileStream = new FileStream(SelectedNode.File, FileMode.Open, FileAccess.Read, FileShare.Read);
-            using var PST = await Task.Run(() => PersonalStorage.FromStream(fileStream));
-
             try
             {
+                // Open PST file
+                using var fileStream = new FileStream(SelectedNode.File, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using var PST = await Task.Run(() => PersonalStorage.FromStream(fileStream));
+
                 // Get folder
                 var folder = PST.GetFolderById(SelectedNode.EntryIdString);
 
@@ -273,16 +276,27 @@ namespace PrineRio.ViewModels
         [RelayCommand]
         public async Task FilterMessages()
         {
-            LoadIndex = 0;
-            Messages.Clear();
-            FilteredMessages.Clear();
-
-            await LoadMoreCommand();
-            HasMessages = FilteredMessages.Count > 0;
-
-            if (HasMessages)
+            // One load at a time: a filter changed during a load waits for it, and only the newest waiting one loads
+            var version = ++_filterVersion;
+            await _filterLock.WaitAsync();
+            try
             {
-                SelectedMessage = FilteredMessages[0];
+                if (version != _filterVersion) return;
+                LoadIndex = 0;
+                Messages.Clear();
+                FilteredMessages.Clear();
+
+                await LoadMoreCommand();
+                HasMessages = FilteredMessages.Count > 0;
+
+                if (HasMessages)
+                {
+                    SelectedMessage = FilteredMessages[0];
+                }
+            }
+            finally
+            {
+                _filterLock.Release();
             }
         }
 

@@ -174,7 +174,8 @@ public partial class ExportWindow : Window
                                 password = savedCredential.Value.Item2;
                         }
 
-                        textBoxPassword.Text = password;
+                        if (string.IsNullOrEmpty(textBoxPassword.Text)) // a typed password is kept
+                            textBoxPassword.Text = password;
                         viewModel.IsFinding = true;
                         viewModel.IsLoading = true;
                         viewModel.LoadingMessage = "Fetching Imap server address...";

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Aspose.Email.Storage.Pst;
 using PrineRio.Models;
 using PrineRio.ViewModels;
+using System;
 using System.IO;
 
 namespace PrineRio.Views
@@ -13,7 +14,7 @@ namespace PrineRio.Views
             InitializeComponent();
         }
 
-        private void TreeView_SelectionChanged(object? sender, SelectionChangedEventArgs e)
+        private async void TreeView_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
             if (this.DataContext is NoteViewModel vm)
             {
@@ -22,12 +23,19 @@ namespace PrineRio.Views
                 vm.SelectedNote = null;
                 if (NotesFolderTree.SelectedItem is TreeNode node && !string.IsNullOrEmpty(node.EntryIdString))
                 {
-                    using var stream = File.Open(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    using var pstReader = PersonalStorage.FromStream(stream);
-                    var folder = pstReader.GetFolderById(node.EntryIdString);
-                    foreach (var msg in folder.EnumerateMapiMessages())
+                    try
                     {
-                        vm.Notes.Add(NoteInfo.FromMapiMessage(msg));
+                        using var stream = File.Open(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        using var pstReader = PersonalStorage.FromStream(stream);
+                        var folder = pstReader.GetFolderById(node.EntryIdString);
+                        foreach (var msg in folder.EnumerateMapiMessages())
+                        {
+                            vm.Notes.Add(NoteInfo.FromMapiMessage(msg));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        await MessageBox.ShowAsync(VisualRoot as Window, ex.Message, "Error", false, "OK");
                     }
                 }
                 vm.UpdateNotes();

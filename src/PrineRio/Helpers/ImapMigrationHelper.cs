@@ -187,10 +187,16 @@ namespace PrineRio.Helpers
 
                     return true;
                 }
-                catch (OperationCanceledException) when (!token.IsCancellationRequested)
+                catch (OperationCanceledException ex) when (!token.IsCancellationRequested)
                 {
-                    // Attempt timed out; recommend fresh client and retry
+                    // Attempt timed out; recommend fresh client and retry, at most three attempts
                     await TryReconnectAsync(token);
+                    if (++attempt >= 3)
+                    {
+                        using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
+                        logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
+                        return false;
+                    }
                 }
                 catch (OperationCanceledException)
                 {

@@ -118,6 +118,7 @@ namespace PrineRio.Helpers
             }
             catch (Exception)
             {
+                throw; // a folder that cannot be read is reported, not shown blank or without its subfolders
             }
             return directoryNode;
         }
@@ -231,9 +232,9 @@ namespace PrineRio.Helpers
                 $"$1background-color:{backgroundColor}!important;",
                 RegexOptions.Compiled);
 
-            // Replace existing foreground color properties
+            // Replace existing foreground color properties (not the color of background-color or border-color)
             html = Regex.Replace(html,
-                @"(?i)(<[^>]+style=[""'][^""']*?)color:\s*[^;""']*(?:!important)?[^;""']*(?:;?)",
+                @"(?i)(<[^>]+style=[""'][^""']*?)(?<![\w-])color:\s*[^;""']*(?:!important)?[^;""']*(?:;?)",
                 $"$1color:{foregroundColor}!important;",
                 RegexOptions.Compiled);
 

@@ -86,7 +86,7 @@ namespace PrineRio.Helpers
         {
             string pattern = isBackground
                 ? $@"(background(?:-color)?\s*:\s*)({oldColor})"
-                : $@"(color\s*:\s*)({oldColor})";
+                : $@"((?<![\w-])color\s*:\s*)({oldColor})"; // not the color of background-color
 
             return Regex.Replace(
                 html,

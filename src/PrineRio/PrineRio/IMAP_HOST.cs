@@ -406,7 +406,7 @@ namespace PrineRio
             });
 
             var ssl = new SslStream(inner, leaveInnerStreamOpen: false, userCertificateValidationCallback: callback);
-            await ssl.AuthenticateAsClientAsync(host, null, SslProtocols.Tls12 | SslProtocols.Tls13, true).ConfigureAwait(false);
+            await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host, EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13, CertificateRevocationCheckMode = X509RevocationMode.Online }, cancellationToken).ConfigureAwait(false);
             return ssl;
         }
 

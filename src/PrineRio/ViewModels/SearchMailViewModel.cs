@@ -67,11 +67,18 @@ public partial class SearchMailViewModel : ViewModelBase
 
             foreach (var root in Nodes)
             {
-                using var stream = new FileStream(root.File, FileMode.Open, FileAccess.Read, FileShare.Read);
-                using var PST = PersonalStorage.FromStream(stream);
-                foreach (var child in root.Nodes)
+                try
                 {
-                    await ProcessNodeAsync(PST, child, cts.Token);
+                    using var stream = new FileStream(root.File, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    using var PST = PersonalStorage.FromStream(stream);
+                    foreach (var child in root.Nodes)
+                    {
+                        await ProcessNodeAsync(PST, child, cts.Token);
+                    }
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A file that cannot be opened is passed over, as a folder that cannot be read is
                 }
             }
         }
@@ -102,7 +109,7 @@ public partial class SearchMailViewModel : ViewModelBase
 
                     var msg = PST.ExtractMessage(message);
 
-                    bool dateMatch = (StartDate != null && EndDate != null) ? msg.DeliveryTime.Date >= StartDate.Value.Date && msg.DeliveryTime.Date <= EndDate.Value.Date : true;
+                    bool dateMatch = (StartDate == null || msg.DeliveryTime.Date >= StartDate.Value.Date) && (EndDate == null || msg.DeliveryTime.Date <= EndDate.Value.Date);
 
                     bool attachmentsMatch = !IsHasAttachmentChecked || msg.Attachments.Any(a => a.IsInline == false);
 

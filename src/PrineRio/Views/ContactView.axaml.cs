@@ -61,14 +61,21 @@ namespace PrineRio.Views
                 vm.SelectedContact = null;
                 if (ContactsFolderTree.SelectedItem is TreeNode node && !string.IsNullOrEmpty(node.EntryIdString))
                 {
-                    using var stream = File.Open(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    using var pstReader = PersonalStorage.FromStream(stream);
-                    var folder = pstReader.GetFolderById(node.EntryIdString);
-                    foreach (var msg in folder.EnumerateMapiMessages())
+                    try
                     {
-                        vm.Contacts.Add(ContactInfo.FromMapiMessage(msg));
+                        using var stream = File.Open(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        using var pstReader = PersonalStorage.FromStream(stream);
+                        var folder = pstReader.GetFolderById(node.EntryIdString);
+                        foreach (var msg in folder.EnumerateMapiMessages())
+                        {
+                            vm.Contacts.Add(ContactInfo.FromMapiMessage(msg));
+                        }
+                        vm.Contacts = new System.Collections.ObjectModel.ObservableCollection<ContactInfo>(vm.Contacts.OrderBy(c => c.FullName));
                     }
-                    vm.Contacts = new System.Collections.ObjectModel.ObservableCollection<ContactInfo>(vm.Contacts.OrderBy(c => c.FullName));
+                    catch (Exception ex)
+                    {
+                        await MessageBox.ShowAsync(VisualRoot as Window, ex.Message, "Error", false, "OK");
+                    }
                 }
                 vm.UpdateContacts();
             }

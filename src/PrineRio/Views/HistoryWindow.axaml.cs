@@ -109,6 +109,10 @@ public partial class HistoryWindow : Window
             }
             catch (OperationCanceledException) { }
             catch (ObjectDisposedException) { }
+            catch (IOException ex)
+            {
+                await MessageBox.ShowAsync(this, ex.Message, "Error", false, "OK");
+            }
             finally
             {
                 try { history.ImapMigrationHelper?.Dispose(); } catch { }
@@ -194,6 +198,7 @@ public partial class HistoryWindow : Window
                         break;
                     }
                 }, token);
+                _ = consumer.ContinueWith(_ => consumerChannel.Writer.TryComplete(), TaskContinuationOptions.OnlyOnFaulted); // a failed consumer frees the waiting producer
 
                 var producer = Task.Run(async () =>
                 {
@@ -231,7 +236,7 @@ public partial class HistoryWindow : Window
                     }
                 }, token);
 
-                await Task.WhenAll(producer, consumer);
+                await Task.WhenAll(consumer, producer); // the consumer's error first
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { }
             catch (Exception ex)

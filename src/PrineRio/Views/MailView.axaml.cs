@@ -79,8 +79,8 @@ public partial class MailView : UserControl
             {
                 foreach (var file in files)
                 {
-                    // Extract the absolute path from the file URI
-                    var filePath = Uri.UnescapeDataString(file.Path.AbsolutePath);
+                    // Extract the local path from the file URI
+                    var filePath = file.Path.LocalPath;
                     await OpenFile(filePath);
                 }
             }
@@ -315,7 +315,9 @@ public partial class MailView : UserControl
             }
         }
         catch (Exception exception)
-        { }
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, exception.Message, "Error", false, "OK");
+        }
     }
 
     private async void SaveMessage_Click(object sender, RoutedEventArgs e)
@@ -421,7 +423,9 @@ public partial class MailView : UserControl
             }
         }
         catch (Exception f)
-        { }
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, f.Message, "Error", false, "OK");
+        }
     }
 
     private async void PrintMessage_Click(object sender, RoutedEventArgs e)

@@ -368,8 +368,9 @@ public partial class ProgressWindow : Window
                             if (!token.IsCancellationRequested)
                                 await FlushAsync();
                         }, token);
+                        _ = consumerTask.ContinueWith(_ => channel.Writer.TryComplete(), TaskContinuationOptions.OnlyOnFaulted); // a failed consumer frees the waiting producer
 
-                        await Task.WhenAll(producerTask, consumerTask);
+                        await Task.WhenAll(consumerTask, producerTask); // the consumer's error first
 
                         using (var logwriter = new StreamWriter(viewModel.LogFilePath, true))
                         {
@@ -508,8 +509,9 @@ public partial class ProgressWindow : Window
                     if (!token.IsCancellationRequested)
                         await FlushAsync();
                 }, token);
+                _ = consumerTask.ContinueWith(_ => channel.Writer.TryComplete(), TaskContinuationOptions.OnlyOnFaulted); // a failed consumer frees the waiting producer
 
-                await Task.WhenAll(producerTask, consumerTask);
+                await Task.WhenAll(consumerTask, producerTask); // the consumer's error first
 
                 using (var logWriter = new StreamWriter(viewModel.LogFilePath, true))
                 {

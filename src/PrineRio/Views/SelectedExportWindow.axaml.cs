@@ -193,7 +193,8 @@ namespace PrineRio
                                 }
                             }
 
-                            textBoxPassword.Text = password;
+                            if (string.IsNullOrEmpty(textBoxPassword.Text)) // a typed password is kept
+                                textBoxPassword.Text = password;
                             viewModel.IsFinding = true;
                             viewModel.IsLoading = true;
                             viewModel.LoadingMessage = "Fetching Imap server address...";

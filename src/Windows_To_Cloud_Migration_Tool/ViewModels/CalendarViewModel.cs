@@ -71,7 +71,7 @@ namespace PrineRio.ViewModels
                 }
                 if (treeNode.Nodes.Count > 0)
                 {
-                    SelectedNode = Nodes[0].Nodes.FirstOrDefault();
+                    SelectedNode = treeNode.Nodes.FirstOrDefault();
                 }
             }
         }

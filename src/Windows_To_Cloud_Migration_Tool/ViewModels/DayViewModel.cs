@@ -78,7 +78,7 @@ namespace PrineRio.ViewModels
                 foreach (MapiMessage mapiMessage in inbox.EnumerateMapiMessages())
                 {
                     MapiCalendar calendar = (MapiCalendar)mapiMessage.ToMapiMessageItem();
-                    if ((calendar.StartDate.Date == CurrentDate.Date) || (calendar.EndDate.Date == CurrentDate.Date && calendar.EndDate.TimeOfDay > TimeSpan.Zero))
+                    if ((calendar.StartDate.Date == CurrentDate.Date) || (calendar.EndDate.Date == CurrentDate.Date && calendar.EndDate.TimeOfDay > TimeSpan.Zero) || (calendar.StartDate.Date < CurrentDate.Date && calendar.EndDate.Date > CurrentDate.Date))
                     {
                         if (calendar.IsAllDay)
                         {

@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using PrineRio.Models;
 using PrineRio.Views;
 using Xunit;
 using static PrineRio.Tests.Jobs.Program;
+using static PrineRio.Tests.Migration.Ui;
 
 namespace PrineRio.Tests.Jobs;
 
@@ -62,5 +64,30 @@ public class ContactTaskNoteTests
         List(view).SelectedIndex = 0;
         Assert.Equal(["Ideas", "1. migrate archive2. tidy folders", "14 Feb 2024"], Texts(List(view))); // the list shows the body on one line
         Assert.Contains("1. migrate archive\n2. tidy folders", Texts(view));
+    }
+
+    [AvaloniaFact]
+    public async Task PstRemovedFromDisk_ViewsShowNothingAndSayWhy()
+    {
+        var pst = Copy("sample.pst");
+        var window = await Start(pst);
+        var model = window.Model();
+        await Until(() => model.MailView.HasMessages && model.NoteView.Nodes.Count == 1 ? window : null);
+        File.Delete(pst);
+
+        // The mail list of another folder stays empty.
+        var mail = window.View<MailView>();
+        model.MailView.SelectedNode = model.MailView.Nodes[0].Nodes[0].Nodes.Single(n => n.Name == "Projects");
+        await Task.Delay(500);
+        Render();
+        Assert.Empty(mail.FindControl<ListBox>("ListView").Items);
+
+        // The contacts, tasks and notes views, shown for the first time, say that the file is gone, and list nothing.
+        foreach (var view in new Func<Control>[] { () => window.View<ContactView>(), () => window.View<TaskView>(), () => window.View<NoteView>() })
+        {
+            Assert.Empty(List(view()).Items);
+            Assert.Equal($"Could not find file '{pst}'.", await Message(window));
+        }
+        Assert.DoesNotContain(window.OwnedWindows.OfType<MessageBox>(), b => b.IsVisible);
     }
 }

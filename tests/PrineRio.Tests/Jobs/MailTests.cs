@@ -6,6 +6,8 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
+using PrineRio.Helpers;
+using PrineRio.Helpers.Converters;
 using PrineRio.Models;
 using PrineRio.ViewModels;
 using PrineRio.Views;
@@ -34,6 +36,7 @@ public class MailTests
         Click(window.View<MailView>(), "Open");
         await Until(() => window.Model().NoteView.Nodes.Count == 2 ? window : null);
         Assert.All(Roots(window), roots => Assert.Equal(["sample", "Archive"], roots));
+        Assert.Equal(archive, window.Model().CalendarView.SelectedNode.File); // the calendar of the file opened last, as in the mail view
         window.Close();
 
         // The last opened file is reopened at the next start.
@@ -131,6 +134,21 @@ public class MailTests
         filters.OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); // Clear filters
         await Shows(mail, "Quarterly report", "Lunch on Friday", "Café menu ünïcode");
 
+        // Typing fast: each letter starts a load, and the list shows the last text's messages once.
+        foreach (var text in new[] { "c", "ca", "car", "caro", "carol" })
+            search.Text = text;
+        await Shows(mail, "Lunch on Friday");
+        await Task.Delay(500);
+        Assert.Equal(["Lunch on Friday"], Subjects(mail));
+
+        // The model's clear-filters command clears the text and the quick filters, and lists the folder once.
+        Check(filters, "Has attachments");
+        await Until(() => Subjects(mail).Length == 0 ? mail : null, 10);
+        await window.Model().MailView.ClearFiltersCommandCommand.ExecuteAsync(null);
+        await Task.Delay(500);
+        Assert.Equal(["Quarterly report", "Lunch on Friday", "Café menu ünïcode"], Subjects(mail));
+        Assert.Equal("", search.Text);
+
         // Choosing another folder clears the filter text and lists that folder once.
         search.Text = "alice";
         await Shows(mail, "Quarterly report");
@@ -213,6 +231,21 @@ public class MailTests
         Assert.Null(model.TaskView.SelectedTask);
         Assert.Empty(model.NoteView.FilteredNotes);
         Assert.Null(model.NoteView.SelectedNote);
+    }
+
+    // The look: the mail body's dark theme keeps backgrounds and text colours apart; the theme's own brushes; the AND converter.
+    [AvaloniaFact]
+    public async Task Look_DarkThemeBodies_ThemeBrushes_AndConverter()
+    {
+        var dark = PSTHelper.ConvertToDarkTheme("<html><head></head><body><p style=\"background-color:#ffffff;color:#000000\">Hi</p></body></html>", "#1E1E1E", "#EEEEEE", "#444444");
+        Assert.Contains("<p style=\"background-color:#1E1E1E!important;color:#EEEEEE!important;\">Hi</p>", dark);
+        dark = ThemeHelper.ConvertToDarkTheme("<div style=\"background-color:#000000;color:#333333\">Hi</div>", "#1E1E1E", "#EEEEEE");
+        Assert.Contains("<div style=\"background-color:#000000;color:#EEEEEE\">Hi</div>", dark);
+
+        Assert.Equal(Colors.White, (await ColorHelper.GetSystemColorsAsync())["SystemControlBackgroundAltHighBrush"].Color); // the light theme's, not the dark one's
+
+        var and = new AndBooleanMultiConverter();
+        Assert.Equal([true, false, false], new[] { new object[] { true, true }, [true, false], [false, false] }.Select(v => (bool)and.Convert(v, typeof(bool), null, null)));
     }
 
     [AvaloniaFact]

@@ -45,6 +45,10 @@ public class SearchTests
         dates[1].SelectedDate = new DateTimeOffset(2024, 5, 20, 0, 0, 0, TimeSpan.Zero); // the To date's own day counts
         await Search(search);
         Assert.Equal(["Milestone 2"], Found(model));
+        dates[0].SelectedDate = null; // a To date alone is a bound too
+        dates[1].SelectedDate = new DateTimeOffset(2024, 3, 31, 0, 0, 0, TimeSpan.Zero);
+        await Search(search);
+        Assert.Equal(["Quarterly report"], Found(model));
 
         dates[0].SelectedDate = dates[1].SelectedDate = null;
         fields[0].Text = "";
@@ -74,6 +78,24 @@ public class SearchTests
         Assert.False(model.IsLoading);
         Assert.InRange(model.FilteredMessages.Count, 0, 30);
         Assert.Equal($"{model.FilteredMessages.Count} Messages Found.", model.ItemsCount);
+    }
+
+    [AvaloniaFact]
+    public async Task Search_PassesOverAFileGoneFromDisk()
+    {
+        var gone = Copy("gone.pst");
+        var mail = new MailViewModel(new PrineRio.Services.PSTDataService(), new PrineRio.Services.SettingsService());
+        await mail.PopulateTree(gone);
+        await mail.PopulateTree(Pst);
+        foreach (var root in mail.Nodes)
+            root.IsChecked = true;
+        File.Delete(gone);
+        var model = new SearchMailViewModel(mail.Nodes) { Subject = "report" };
+
+        await model.SearchCommand();
+
+        Assert.False(model.IsLoading);
+        Assert.Equal("2 Messages Found.", model.ItemsCount);
     }
 
     [AvaloniaFact]

@@ -106,10 +106,12 @@ public class MigrationJobTests
     public async Task Job11_RetryFromHistory_MigratesTheFailedItems()
     {
         var logs = Fresh();
-        var nodes = await Tree();
-        Node(nodes, "Inbox/Projects").IsChecked = true;
+        var pst = Jobs.Program.Copy("sample.pst");
+        var mail = new MailViewModel(new PSTDataService(), new SettingsService());
+        await mail.PopulateTree(pst);
+        Node(mail.Nodes, "Inbox/Projects").IsChecked = true;
         ImapServer.Refuse("Projects", true);
-        Assert.Equal(Done, await Migrate(Export(nodes, logs)));
+        Assert.Equal(Done, await Migrate(Export(mail.Nodes, logs)));
         ImapServer.Refuse("Projects", false);
         Assert.Contains("Folder : Projects, Migrated Successfully: 0, Failed: 2", Log(logs));
 
@@ -118,13 +120,24 @@ public class MigrationJobTests
         var history = (HistoryWindowViewModel)window.DataContext;
         var row = await Until(() => history.IsLoading ? null : history.HistoryCollection.SingleOrDefault());
         Assert.Equal(2, row.FailedCount);
-        var retry = await Until(() => window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.CommandParameter == row && b.IsEffectivelyVisible));
-        retry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        var login = await Until(() => window.OwnedWindows.OfType<HistoryLoginWindow>().FirstOrDefault());
-        await Message(login); // the account "test" is no address: the server lookup asks for the server by hand
-        Fill(login);
-        Click(login, "Migrate");
+        async Task Retry()
+        {
+            var retry = await Until(() => window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.CommandParameter == row && b.IsEffectivelyVisible));
+            retry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var login = await Until(() => window.OwnedWindows.OfType<HistoryLoginWindow>().FirstOrDefault());
+            await Message(login); // the account "test" is no address: the server lookup asks for the server by hand
+            Fill(login);
+            Click(login, "Migrate");
+        }
 
+        // The PST moved away since the migration: the retry says so, and the program goes on.
+        File.Move(pst, pst + ".moved");
+        await Retry();
+        Assert.Equal($"Could not find file '{pst}'.", await Message(window));
+        Assert.Equal(2, row.FailedCount);
+        File.Move(pst + ".moved", pst);
+
+        await Retry();
         await Until(() => row.FailedCount == 0 && !row.IsFailedProcessing ? row : null, 30);
         Assert.Equal(2, row.SuccessCount);
         Assert.Equal(["Kickoff notes", "Milestone 2"], ImapServer.Contents()["INBOX/Projects"]);

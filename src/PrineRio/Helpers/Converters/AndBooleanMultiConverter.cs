@@ -10,7 +10,7 @@ namespace PrineRio.Helpers.Converters
     {
         public object Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
         {
-            return !values.OfType<bool>().Any(v => v);
+            return values.All(v => v is true);
         }
 
         public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
