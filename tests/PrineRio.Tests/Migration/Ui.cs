@@ -79,7 +79,7 @@ internal static class Ui
     // Waits for the message the window shows, reads it and presses OK.
     public static async Task<string> Message(Window owner)
     {
-        var box = await Until(() => owner.OwnedWindows.OfType<MessageBox>().FirstOrDefault(b => b.IsVisible)); // not one already closed
+        var box = await Until(() => owner.OwnedWindows.OfType<MessageBox>().FirstOrDefault());
         var text = box.FindControl<TextBlock>("tbkMessage").Text;
         box.FindControl<Button>("btnOk").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         return text;
