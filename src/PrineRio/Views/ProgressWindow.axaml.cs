@@ -167,6 +167,10 @@ public partial class ProgressWindow : Window
 
             Result = DialogResult.Error;
         }
+        catch (Exception ex)
+        {
+            Error = ex.Message; // shown by the migration window
+        }
 
         viewModel.IsRunning = false;
         this.Close();

@@ -146,6 +146,10 @@ namespace PrineRio
                 {
                     await MessageBox.ShowAsync((Window)VisualRoot, "Process cancelled by user.", "Message", false); ;
                 }
+                else
+                {
+                    await MessageBox.ShowAsync((Window)VisualRoot, progressWindow.Error, "Error", false);
+                }
 
                 progressViewModel = null;
                 progressWindow = null;

@@ -45,6 +45,17 @@ public class MigrationRuleTests
     }
 
     [AvaloniaFact]
+    public async Task LogFolderThatCannotBeMade_EndsWithItsError()
+    {
+        var logs = Fresh();
+        File.WriteAllText(Path.Combine(logs, "NordeLix"), ""); // a file where the log folder goes
+        var nodes = await Tree();
+        Node(nodes, "Inbox/Projects").IsChecked = true;
+
+        Assert.Equal($"The file '{Path.Combine(logs, "NordeLix")}' already exists.", await Migrate(Export(nodes, logs)));
+    }
+
+    [AvaloniaFact]
     public async Task DateFilter_SkipsMessagesOutsideTheRange()
     {
         var logs = Fresh();
