@@ -84,13 +84,11 @@ public class SearchTests
     public async Task Search_PassesOverAFileGoneFromDisk()
     {
         var gone = Copy("gone.pst");
-        var mail = new MailViewModel(new PrineRio.Services.PSTDataService(), new PrineRio.Services.SettingsService());
-        await mail.PopulateTree(gone);
-        await mail.PopulateTree(Pst);
-        foreach (var root in mail.Nodes)
+        var nodes = await Tree(gone, Pst);
+        foreach (var root in nodes)
             root.IsChecked = true;
         File.Delete(gone);
-        var model = new SearchMailViewModel(mail.Nodes) { Subject = "report" };
+        var model = new SearchMailViewModel(nodes) { Subject = "report" };
 
         await model.SearchCommand();
 

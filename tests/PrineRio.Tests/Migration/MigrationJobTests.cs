@@ -107,11 +107,10 @@ public class MigrationJobTests
     {
         var logs = Fresh();
         var pst = Jobs.Program.Copy("sample.pst");
-        var mail = new MailViewModel(new PSTDataService(), new SettingsService());
-        await mail.PopulateTree(pst);
-        Node(mail.Nodes, "Inbox/Projects").IsChecked = true;
+        var nodes = await Tree(pst);
+        Node(nodes, "Inbox/Projects").IsChecked = true;
         ImapServer.Refuse("Projects", true);
-        Assert.Equal(Done, await Migrate(Export(mail.Nodes, logs)));
+        Assert.Equal(Done, await Migrate(Export(nodes, logs)));
         ImapServer.Refuse("Projects", false);
         Assert.Contains("Folder : Projects, Migrated Successfully: 0, Failed: 2", Log(logs));
 

@@ -27,11 +27,12 @@ internal static class Ui
         return Directory.CreateTempSubdirectory("prinerio-logs").FullName;
     }
 
-    // The mail folder tree as the mail view builds it for the opened PST.
-    public static async Task<ObservableCollection<TreeNode>> Tree()
+    // The mail folder tree as the mail view builds it for the opened PSTs (the sample, unless others are given).
+    public static async Task<ObservableCollection<TreeNode>> Tree(params string[] files)
     {
         var mail = new MailViewModel(new PSTDataService(), new SettingsService());
-        await mail.PopulateTree(Pst);
+        foreach (var file in files.Length > 0 ? files : [Pst])
+            await mail.PopulateTree(file);
         return mail.Nodes;
     }
 
