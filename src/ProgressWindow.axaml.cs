@@ -28,7 +28,7 @@ public partial class ProgressWindow : Window
     public DialogResult Result { get; set; } = DialogResult.None;
     public string? Error { get; set; }
 
-    private ImmutableHashSet<string> TFolders;
+    private ImmutableHashSet<string> IgnoredFolders;
     private HardwareID hwid = new();
     private CancellationTokenSource? cts;
     private IncrementalHelper? _tracker;

@@ -23,7 +23,7 @@ namespace PrineRio.Helpers
 {
     public static class PSTHelper
     {
-        private static readonly ImmutableHashSet<string> TFolders = ImmutableHashSet.Create(StringComparer.OrdinalIgnoreCase,
+        private static readonly ImmutableHashSet<string> IgnoredFolders = ImmutableHashSet.Create(StringComparer.OrdinalIgnoreCase,
             "Local Failures", "Quick Step Settings", "RSS Feeds", "Sync Issues",
             "Yammer Root", "Conflicts", "Server Failures", "Clutter",
             "Conversation Action Settings", "Files", "PersonMetadata");
@@ -38,7 +38,7 @@ namespace PrineRio.Helpers
                 {
                     foreach (var folderInfo in folders)
                     {
-                        if (!TFolders.Contains(folderInfo.DisplayName))
+                        if (!IgnoredFolders.Contains(folderInfo.DisplayName))
                         {
                             FolderInfo folder = PST.GetFolderById(folderInfo.EntryIdString);
                             RootNode.Nodes.Add(await CreateDirectoryNodeAsync(RootNode, folder, PSTFilePath));
@@ -108,7 +108,7 @@ namespace PrineRio.Helpers
                 {
                     foreach (var subFolder in (List<FolderInfo>)folderInfo.GetSubFolders())
                     {
-                        if (!TFolders.Contains(subFolder.DisplayName))
+                        if (!IgnoredFolders.Contains(subFolder.DisplayName))
                         {
                             directoryNode.Nodes.Add(await CreateDirectoryNodeAsync(directoryNode, subFolder, pstFilePath));
                         }

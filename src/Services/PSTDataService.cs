@@ -9,7 +9,7 @@ namespace PrineRio.Services
 {
     public class PSTDataService : IPSTDataService
     {
-        private readonly ImmutableHashSet<string> TFolders;
+        private readonly ImmutableHashSet<string> IgnoredFolders;
 
         public async Task<IEnumerable<FolderInfo>> GetEmailFoldersAsync(string pstFilePath)
         {
@@ -19,7 +19,7 @@ namespace PrineRio.Services
             {
                 foreach (FolderInfo item in personalStorage.RootFolder.EnumerateFolders())
                 {
-                    if (TFolders.Contains(item.DisplayName)) continue;
+                    if (IgnoredFolders.Contains(item.DisplayName)) continue;
                     if (item.ContainerClass == "IPF.Note" || item.ContainerClass == "IPF.Imap" || item.ContainerClass == "")
                     {
                         list.Add(item);
@@ -96,7 +96,7 @@ namespace PrineRio.Services
         }
         public PSTDataService()
         {
-            TFolders = ImmutableHashSet.Create("Contacts", "Calendar", "Tasks", "Notes", "Journal", "Local Failures", "Quick Step Settings",
+            IgnoredFolders = ImmutableHashSet.Create("Contacts", "Calendar", "Tasks", "Notes", "Journal", "Local Failures", "Quick Step Settings",
                 "RSS Feeds", "Sync Issues", "Yammer Root", "Conflicts", "Server Failures", "Clutter", "Conversation Action Settings", "Files", "PersonMetadata");
         }
 

@@ -19,7 +19,7 @@ namespace PrineRio.ViewModels
     public partial class HistoryWindowViewModel : ViewModelBase
     {
 
-        private ImmutableHashSet<string> TFolders;
+        private ImmutableHashSet<string> IgnoredFolders;
 
         public ObservableCollection<HistoryInfo> HistoryCollection { get; set; }
 
@@ -29,7 +29,7 @@ namespace PrineRio.ViewModels
         public HistoryWindowViewModel()
         {
             HistoryCollection = new ObservableCollection<HistoryInfo>();
-            TFolders = ImmutableHashSet.Create("Contacts", "Calendar", "Tasks", "Notes", "Journal", "Local Failures", "Quick Step Settings",
+            IgnoredFolders = ImmutableHashSet.Create("Contacts", "Calendar", "Tasks", "Notes", "Journal", "Local Failures", "Quick Step Settings",
                 "RSS Feeds", "Sync Issues", "Yammer Root", "Conflicts", "Server Failures", "Clutter", "Conversation Action Settings", "Files", "PersonMetadata");
         }
 
@@ -257,7 +257,7 @@ namespace PrineRio.ViewModels
         private async Task<int> GetTotalCount(FolderInfo folder)
         {
             // If folder is in ignored list and is not note folder
-            if (TFolders.Contains(folder.DisplayName) && folder.ContainerClass != "IPF.Note"
+            if (IgnoredFolders.Contains(folder.DisplayName) && folder.ContainerClass != "IPF.Note"
                 && !folder.DisplayName.Equals("Top of Personal Folders"))
                 return 0;
 
