@@ -23,8 +23,7 @@ public partial class HistoryLoginWindow : Window
     public HistoryLoginWindow(string userEmail)
     {
         InitializeComponent();
-        var viewModel = new HistoryLoginWindowViewModel() { EmailAddress = userEmail };
-        DataContext = viewModel;
+        DataContext = new HistoryLoginWindowViewModel() { EmailAddress = userEmail };
         textBoxEmail.IsReadOnly = true;
         textBoxEmail.IsEnabled = false;
     }
@@ -152,8 +151,7 @@ public partial class HistoryLoginWindow : Window
     }
     private async Task GetImapServer()
     {
-        var context = DataContext;
-        if (context is HistoryLoginWindowViewModel viewModel)
+        if (DataContext is HistoryLoginWindowViewModel viewModel)
         {
             if (!string.IsNullOrEmpty(textBoxEmail.Text))
             {
@@ -164,10 +162,10 @@ public partial class HistoryLoginWindow : Window
                         string pass = "";
                         if (!string.IsNullOrEmpty(textBoxEmail.Text))
                         {
-                            var testPass = CredentialHelper.GetCredential(textBoxEmail.Text);
-                            if (testPass is not null)
+                            var savedCredential = CredentialHelper.GetCredential(textBoxEmail.Text);
+                            if (savedCredential is not null)
                             {
-                                pass = testPass.Value.Item2;
+                                pass = savedCredential.Value.Password;
                             }
                         }
                         if (string.IsNullOrEmpty(textBoxPassword.Text)) // a typed password is kept

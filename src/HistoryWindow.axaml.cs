@@ -143,7 +143,7 @@ public partial class HistoryWindow : Window
             {
                 token.ThrowIfCancellationRequested();
 
-                var serverFolder = history.ImapMigrationHelper.EnsureFolderExistsSafe(failedEntries[0].folderId);
+                var serverFolder = history.ImapMigrationHelper.EnsureFolderExistsSafe(failedEntries[0].folderPath);
                 await history.ImapMigrationHelper.SelectFolderSafeAsync(serverFolder.Name, token);
                 history.ImapMigrationHelper.ConfigureImapClientForAsync();
 

@@ -189,8 +189,8 @@ public partial class ProgressWindow : Window
                 viewModel.ProgressMaximum = 100;
             }, DispatcherPriority.Background);
 
-            using FileStream srcStram = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
-            using Aspose.Email.Storage.Pst.PersonalStorage PST = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(srcStram);
+            using FileStream pstStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using Aspose.Email.Storage.Pst.PersonalStorage PST = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(pstStream);
 
             foreach (var folderNode in node.IsRootNode ? node.Nodes : [node]) // a folder's own menu migrates that folder
             {

@@ -134,7 +134,7 @@ namespace PrineRio.Helpers
                     toDispose = _imapClient;
                     var newClient = new ImapClient
                     {
-                        Timeout = RotationThreshold,
+                        Timeout = 1000,
                         UseMultiConnection = MultiConnectionMode.Disabled,
                         ConnectionsQuantity = 1
                     };

@@ -22,7 +22,7 @@ public class IncrementalHelper : IDisposable
     
     public IncrementalHelper(string dbFolderPath, bool readOnly)
     {
-        var columnOptions = new DbOptions()
+        var dbOptions = new DbOptions()
             .SetCreateIfMissing(false)
             .SetCompression(Compression.Snappy) 
             .SetWriteBufferSize(64 * 1024 * 1024); 
@@ -42,21 +42,21 @@ public class IncrementalHelper : IDisposable
         
         if (readOnly)
         {
-            _dbMigratedMessages = RocksDb.OpenReadOnly(columnOptions, successDbPath, false);
-            _dbSkippedMessages = RocksDb.OpenReadOnly(columnOptions, skippedDbPath, false);
-            _dbFailedMessages = RocksDb.OpenReadOnly(columnOptions, failedDbPath, false);
+            _dbMigratedMessages = RocksDb.OpenReadOnly(dbOptions, successDbPath, false);
+            _dbSkippedMessages = RocksDb.OpenReadOnly(dbOptions, skippedDbPath, false);
+            _dbFailedMessages = RocksDb.OpenReadOnly(dbOptions, failedDbPath, false);
         }
         else
         {
-            _dbMigratedMessages = RocksDb.Open(columnOptions, successDbPath);
-            _dbSkippedMessages = RocksDb.Open(columnOptions, skippedDbPath);
-            _dbFailedMessages = RocksDb.Open(columnOptions, failedDbPath);
+            _dbMigratedMessages = RocksDb.Open(dbOptions, successDbPath);
+            _dbSkippedMessages = RocksDb.Open(dbOptions, skippedDbPath);
+            _dbFailedMessages = RocksDb.Open(dbOptions, failedDbPath);
         }
     }
 
     public IncrementalHelper(string pstFilePath, string userEmail, string logFilePath)
     {
-        var columnOptions = new DbOptions()
+        var dbOptions = new DbOptions()
             .SetCreateIfMissing(true)
             .SetCompression(Compression.Snappy) 
             .SetWriteBufferSize(64 * 1024 * 1024); 
@@ -84,7 +84,7 @@ public class IncrementalHelper : IDisposable
             }
         }
 
-        string folder = Path.Combine(root, $"{Guid.NewGuid().ToString("N")}");
+        string folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
 
         Directory.CreateDirectory(folder);
         
@@ -97,19 +97,18 @@ public class IncrementalHelper : IDisposable
         string skippedDbPath = Path.Combine(folder, "skipped.db");
         string failedDbPath = Path.Combine(folder, "failed.db");
 
-        _dbMigratedMessages = RocksDb.Open(columnOptions, successDbPath);
-        _dbSkippedMessages = RocksDb.Open(columnOptions, skippedDbPath);
-        _dbFailedMessages = RocksDb.Open(columnOptions, failedDbPath);
+        _dbMigratedMessages = RocksDb.Open(dbOptions, successDbPath);
+        _dbSkippedMessages = RocksDb.Open(dbOptions, skippedDbPath);
+        _dbFailedMessages = RocksDb.Open(dbOptions, failedDbPath);
     }
 
     public bool HasMigrated(string entryIdString) 
     {
         ThrowIfDisposed();
-        var flag = _dbMigratedMessages.Get(entryIdString);
-        return flag != null || _earlierMigratedMessages.Any(db => db.Get(entryIdString) != null);
+        return _dbMigratedMessages.Get(entryIdString) != null || _earlierMigratedMessages.Any(db => db.Get(entryIdString) != null);
     }
 
-    public void MarkAsProcessed(string entryIdString, string successFlag, string folderId = null)
+    public void MarkAsProcessed(string entryIdString, string successFlag, string folderPath = null)
     {
         ThrowIfDisposed();
         
@@ -119,18 +118,18 @@ public class IncrementalHelper : IDisposable
         }
         else if (successFlag.Equals("F"))
         {
-            _dbFailedMessages.Put(entryIdString, folderId ?? "");
+            _dbFailedMessages.Put(entryIdString, folderPath ?? "");
         }
         else
         {
             if (_dbSkippedMessages.Get(entryIdString) == null)
             {
-                _dbSkippedMessages.Put(entryIdString, folderId ?? "");
+                _dbSkippedMessages.Put(entryIdString, folderPath ?? "");
             }
         }
     }
 
-    public IEnumerable<(string entryId, string folderId)> EnumerateFailedEntries()
+    public IEnumerable<(string entryId, string folderPath)> EnumerateFailedEntries()
     {
         ThrowIfDisposed();
         
@@ -141,9 +140,9 @@ public class IncrementalHelper : IDisposable
             while (iterator.Valid())
             {
                 string entryId = Encoding.UTF8.GetString(iterator.Key());
-                string folderId = Encoding.UTF8.GetString(iterator.Value());
+                string folderPath = Encoding.UTF8.GetString(iterator.Value());
                 
-                yield return (entryId, folderId);
+                yield return (entryId, folderPath);
                 
                 iterator.Next();
             }

@@ -233,7 +233,7 @@ namespace PrineRio.ViewModels
                 Date = createdDate
             };
 
-            // 4. Count total PST items
+            // Count total PST items
             try
             {
                 using var stream = new FileStream(history.PstFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
