@@ -331,8 +331,8 @@ namespace PrineRio
                 if (candidate.Ssl)
                 {
                     stream = await CreateAndAuthenticateStrictSslStreamAsync(net, candidate.Host, cts.Token).ConfigureAwait(false);
-                    var grLine = await ReadLineAsync(stream, cts.Token).ConfigureAwait(false);
-                    return IsImapGreeting(grLine);
+                    var greetingLine = await ReadLineAsync(stream, cts.Token).ConfigureAwait(false);
+                    return IsImapGreeting(greetingLine);
                 }
                 else
                 {

@@ -135,7 +135,7 @@ namespace PrineRio
                 {
                     DataContext = progressViewModel
                 };
-                await progressWindow.ShowDialog((Window)this);
+                await progressWindow.ShowDialog(this);
 
                 if (progressWindow.Result==Helpers.Enums.DialogResult.Ok)
                 {
@@ -144,7 +144,7 @@ namespace PrineRio
                 }
                 else if (progressWindow.Result == Helpers.Enums.DialogResult.Error)
                 {
-                    await MessageBox.ShowAsync((Window)VisualRoot, "Process cancelled by user.", "Message", false); ;
+                    await MessageBox.ShowAsync((Window)VisualRoot, "Process cancelled by user.", "Message", false);
                 }
                 else
                 {

@@ -62,7 +62,7 @@ public class ImapServerFinder
         "imap-server.{0}"
     };
 
-    // Add autodiscover URLs used by Outlook and other clients
+    // Autodiscover URLs used by Outlook and other clients
     private static readonly string[] AutodiscoverPatterns = new[]
     {
         "https://autodiscover.{0}/autodiscover/autodiscover.xml",
@@ -317,12 +317,12 @@ public class ImapServerFinder
             }
             
             // Method 2: Direct serverSetting tags (older format)
-            var imapServerElem = doc.Descendants().FirstOrDefault(e => 
+            var imapServer = doc.Descendants().FirstOrDefault(e => 
                 e.Name.LocalName.Equals("ImapServer", StringComparison.OrdinalIgnoreCase))?.Value;
                 
-            if (!string.IsNullOrEmpty(imapServerElem))
+            if (!string.IsNullOrEmpty(imapServer))
             {
-                return imapServerElem;
+                return imapServer;
             }
             
             // Method 3: Look for Server tags inside IMAP protocol nodes
@@ -341,9 +341,9 @@ public class ImapServerFinder
         try
         {
             var lookup = new LookupClient();
-            var mxRecords = await lookup.QueryAsync(domain, DnsClient.QueryType.MX);
+            var mxResult = await lookup.QueryAsync(domain, DnsClient.QueryType.MX);
             
-            var sortedMxRecords = mxRecords.Answers.MxRecords()
+            var sortedMxRecords = mxResult.Answers.MxRecords()
                 .OrderBy(x => x.Preference)
                 .ToList();
 
@@ -358,8 +358,8 @@ public class ImapServerFinder
                 {
                     $"imap.{baseMx}",
                     $"mail.{baseMx}",
-                    $"{baseMx.Replace("mx", "imap")}",
-                    $"{baseMx.Replace("mail", "imap")}",
+                    baseMx.Replace("mx", "imap"),
+                    baseMx.Replace("mail", "imap"),
                     baseMx
                 };
 
@@ -432,8 +432,8 @@ public class ImapServerFinder
 
         try
         {
-            var hostEntry = await Dns.GetHostAddressesAsync(server);
-            if (!hostEntry.Any()) return false;
+            var addresses = await Dns.GetHostAddressesAsync(server);
+            if (!addresses.Any()) return false;
         }
         catch
         {

@@ -171,7 +171,7 @@ public partial class ExportWindow : Window
                         {
                             var savedCredential = Helpers.CredentialHelper.GetCredential(textBoxEmail.Text);
                             if (savedCredential != null)
-                                password = savedCredential.Value.Item2;
+                                password = savedCredential.Value.Password;
                         }
 
                         if (string.IsNullOrEmpty(textBoxPassword.Text)) // a typed password is kept
