@@ -101,12 +101,12 @@ namespace PrineRio.Helpers
                 }
 
 
-                var Path = string.IsNullOrEmpty(parentNode.FullPath) ? folderInfo.DisplayName : parentNode.FullPath + "/" + folderInfo.DisplayName;
+                var fullPath = string.IsNullOrEmpty(parentNode.FullPath) ? folderInfo.DisplayName : parentNode.FullPath + "/" + folderInfo.DisplayName;
                 directoryNode = new TreeNode(folderInfo.DisplayName, pstFilePath, folderInfo.EntryIdString, folderInfo.ContentCount, image, true, true, "");
-                directoryNode.FullPath = Path;
+                directoryNode.FullPath = fullPath;
                 if (folderInfo.HasSubFolders)
                 {
-                    foreach (var subFolder in (List<FolderInfo>)folderInfo.GetSubFolders())
+                    foreach (var subFolder in folderInfo.GetSubFolders())
                     {
                         if (!IgnoredFolders.Contains(subFolder.DisplayName))
                         {

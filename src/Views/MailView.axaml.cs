@@ -30,7 +30,7 @@ public partial class MailView : UserControl
     {
         InitializeComponent(true);
 
-        Loaded += async (_, RoutedEventArgseventArgs) =>
+        Loaded += async (_, e) =>
         {
             var mainWindow = VisualRoot as MainWindow;
             if (mainWindow != null)
@@ -61,7 +61,7 @@ public partial class MailView : UserControl
         if (topLevel != null)
         {
             var storageProvider = topLevel.StorageProvider;
-            var filesTask = storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            var files = await storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Open PST File",
                 FileTypeFilter = new List<FilePickerFileType>
@@ -74,7 +74,6 @@ public partial class MailView : UserControl
                 },
                 AllowMultiple = true
             });
-            var files = await filesTask;
             if (files.Count > 0)
             {
                 foreach (var file in files)
@@ -116,8 +115,8 @@ public partial class MailView : UserControl
 
     private async void HistoryButton_Click(object sender, RoutedEventArgs e)
     {
-        var HistoryWindow = new HistoryWindow();
-        await HistoryWindow.ShowDialog(VisualRoot as Window);
+        var historyWindow = new HistoryWindow();
+        await historyWindow.ShowDialog(VisualRoot as Window);
     }
         
     private async void BuyButton_Click(object sender, RoutedEventArgs e) => await FileHelper.OpenUrl("https://www.vendor.example/free-pst-viewer/upgrade.php");
@@ -422,9 +421,9 @@ public partial class MailView : UserControl
                 }
             }
         }
-        catch (Exception f)
+        catch (Exception exception)
         {
-            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, f.Message, "Error", false, "OK");
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, exception.Message, "Error", false, "OK");
         }
     }
 
@@ -598,10 +597,10 @@ public partial class MailView : UserControl
                 await MessageBox.ShowAsync(VisualRoot as Window, "Please click on open button to select the folder!", "Message", false, "OK");
                 return;
             }
-            SearchMailWindow searchMainWindow = new SearchMailWindow();
+            SearchMailWindow searchMailWindow = new SearchMailWindow();
             SearchMailViewModel searchMailViewModel = new SearchMailViewModel(mailViewModel.Nodes);
-            searchMainWindow.DataContext = searchMailViewModel;
-            await searchMainWindow.ShowDialog(VisualRoot as Window);
+            searchMailWindow.DataContext = searchMailViewModel;
+            await searchMailWindow.ShowDialog(VisualRoot as Window);
         }
     }
 
@@ -616,8 +615,8 @@ public partial class MailView : UserControl
                 {
                     return;
                 }
-                var ExportWindowViewModel = new ExportWindowViewModel(new ObservableCollection<TreeNode> { selectedNode });
-                ExportWindow exportWindow = new() { DataContext = ExportWindowViewModel };
+                var exportWindowViewModel = new ExportWindowViewModel(new ObservableCollection<TreeNode> { selectedNode });
+                ExportWindow exportWindow = new() { DataContext = exportWindowViewModel };
                 await exportWindow.ShowDialog(VisualRoot as Window);
             }
         }
