@@ -37,7 +37,7 @@ namespace PrineRio.Models
 
             for (int i = 0; i < 5; i++)
             {
-                var note = new TaskInfo
+                var task = new TaskInfo
                 {
                     Subject = $"Task {i + 1}",
                     StartDate = DateTime.Now.AddDays(random.Next(-10, 10)),
@@ -46,7 +46,7 @@ namespace PrineRio.Models
                     Status = (MapiTaskStatus)random.Next(0, 5),
                 };
 
-                dummyCollection.Add(note);
+                dummyCollection.Add(task);
             }
             return dummyCollection;
         }

@@ -4,7 +4,7 @@ namespace PrineRio.ViewModels
     internal partial class ActivateWindowViewModel : ViewModelBase
     {
         [ObservableProperty]
-        string _actvationMessage = "Activate purchased license";
+        string _activationMessage = "Activate purchased license";
         [ObservableProperty]
         string _serialNumber = "";
     }

@@ -64,7 +64,7 @@ namespace PrineRio.ViewModels
                 var treeNode = await PSTHelper.PopulateTreeAsync(pstFilePath, calendarFolders);
                 Nodes.Add(treeNode);
                 SelectedNode = null;
-                if ((ListView as CalendarListView)?.DataContext is ListViewModel vm)
+                if (ListView.DataContext is ListViewModel vm)
                 {
                     vm.Calendars.Clear();
                     vm.UpdateCalendar();

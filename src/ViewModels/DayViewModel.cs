@@ -71,11 +71,11 @@ namespace PrineRio.ViewModels
             {
                 using FileStream stream = new(selectedNode.File, FileMode.Open, FileAccess.Read, FileShare.Read);
                 using PersonalStorage PST = PersonalStorage.FromStream(stream);
-                FolderInfo inbox = PST.GetFolderById(selectedNode.EntryIdString);
+                FolderInfo folder = PST.GetFolderById(selectedNode.EntryIdString);
 
                 CalendarDay = new() { Date = CurrentDate };
 
-                foreach (MapiMessage mapiMessage in inbox.EnumerateMapiMessages())
+                foreach (MapiMessage mapiMessage in folder.EnumerateMapiMessages())
                 {
                     MapiCalendar calendar = (MapiCalendar)mapiMessage.ToMapiMessageItem();
                     if ((calendar.StartDate.Date == CurrentDate.Date) || (calendar.EndDate.Date == CurrentDate.Date && calendar.EndDate.TimeOfDay > TimeSpan.Zero) || (calendar.StartDate.Date < CurrentDate.Date && calendar.EndDate.Date > CurrentDate.Date))

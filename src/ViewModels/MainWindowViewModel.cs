@@ -35,12 +35,12 @@ namespace PrineRio.ViewModels
 
         private readonly IPSTDataService _pstDataService;
 
-        private readonly ISettingsService _sttingsService;
+        private readonly ISettingsService _settingsService;
 
         public MainWindowViewModel(IPSTDataService pstDataService, ISettingsService settingsService)
         {
             _pstDataService = pstDataService;
-            _sttingsService = settingsService;
+            _settingsService = settingsService;
             MailView = new MailViewModel(pstDataService, settingsService);
             CalendarView = new CalendarViewModel(pstDataService);
             ContactView = new ContactViewModel(pstDataService);

@@ -39,16 +39,16 @@ namespace PrineRio.ViewModels
             if (!string.IsNullOrEmpty(pstFilePath))
             {
                 var folders = await _pstDataService.GetTaskFoldersAsync(pstFilePath);
-                var listNode = await PSTHelper.PopulateTreeAsync(pstFilePath, folders);
-                Nodes.Add(listNode);
+                var rootNode = await PSTHelper.PopulateTreeAsync(pstFilePath, folders);
+                Nodes.Add(rootNode);
                 SelectedNode = null;
                 Tasks.Clear();
                 FilteredTasks.Clear();
                 OnPropertyChanged(nameof(FilteredTasks));
                 SelectedTask = null;
-                if (listNode.Nodes.Count > 0)
+                if (rootNode.Nodes.Count > 0)
                 {
-                    SelectedNode = listNode.Nodes[0];
+                    SelectedNode = rootNode.Nodes[0];
                     if (FilteredTasks.Count > 0)
                         SelectedTask = FilteredTasks[0];
                 }
@@ -58,25 +58,25 @@ namespace PrineRio.ViewModels
         // Apply filtering based on FilterText
         private void ApplyFilter()
         {
-            var filteredContactsList = Tasks
+            var filteredTasks = Tasks
                 .Where(p => p.Subject.Contains(FilterText, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(p => p.Subject)
                 .ToList();  // Materialize the query to avoid cross-thread issues
 
             // Clear and update the FilteredTasks ObservableCollection
             FilteredTasks.Clear();
-            foreach (var contact in filteredContactsList)
+            foreach (var task in filteredTasks)
             {
-                FilteredTasks.Add(contact);
+                FilteredTasks.Add(task);
             }
 
 
         }
         public void UpdateTasks()
         {
-            foreach (var contact in Tasks)  // Directly loop over Tasks without async
+            foreach (var task in Tasks)  // Directly loop over Tasks without async
             {
-                FilteredTasks.Add(contact);
+                FilteredTasks.Add(task);
             }
 
             if (FilteredTasks.Count > 0)

@@ -80,8 +80,8 @@ public partial class CalendarView : UserControl
         var parentWindow = this.VisualRoot as Window;
         if (parentWindow is not null)
         {
-            OfflineLicenseWindow aboutWindow = new OfflineLicenseWindow();
-            await aboutWindow.ShowDialog(parentWindow);
+            OfflineLicenseWindow offlineActivationWindow = new OfflineLicenseWindow();
+            await offlineActivationWindow.ShowDialog(parentWindow);
         }
     }
 
@@ -196,11 +196,11 @@ public partial class CalendarView : UserControl
                 {
                     _lastSelectedDate = selectedDate;
                     viewModel.CalendarDate = selectedDate;
-                    var dayToday = viewModel.DayView!.DataContext as CalendarViewBase;
-                    if (dayToday is not null)
+                    var dayView = viewModel.DayView!.DataContext as CalendarViewBase;
+                    if (dayView is not null)
                     {
-                        dayToday.CurrentDate = viewModel.CalendarDate;
-                        await dayToday.UpdateCalendar();
+                        dayView.CurrentDate = viewModel.CalendarDate;
+                        await dayView.UpdateCalendar();
                     }
 
                     var weekView = viewModel.WeekView!.DataContext as CalendarViewBase;

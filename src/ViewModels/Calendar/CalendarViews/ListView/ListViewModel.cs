@@ -54,9 +54,9 @@ namespace PrineRio.ViewModels
             FilteredCalendars.Clear();
             SelectedCalendar = null;
 
-            foreach (var contact in Calendars)
+            foreach (var calendar in Calendars)
             {
-                FilteredCalendars.Add(contact);
+                FilteredCalendars.Add(calendar);
             }
             if (FilteredCalendars.Count > 0)
             {

@@ -123,8 +123,7 @@ namespace PrineRio.ViewModels
                 string dateKey = date.ToString("d-MM-yy");
                 if (calendarDictionary.ContainsKey(dateKey))
                 {
-                    var items = calendarDictionary[dateKey];
-                    foreach (var item in items)
+                    foreach (var item in calendarDictionary[dateKey])
                     {
                         if (item.IsAllDay)
                         {
