@@ -15,7 +15,7 @@ using static PrineRio.Tests.Migration.Ui;
 
 namespace PrineRio.Tests.Jobs;
 
-// JOBS.md 12: the calendar views on the sample, and overlapping appointments side by side.
+// The calendar views on the sample, and overlapping appointments side by side.
 public class CalendarTests
 {
     private static void Press(Control view, string content) =>

@@ -9,7 +9,7 @@ using static PrineRio.Tests.Migration.Ui;
 
 namespace PrineRio.Tests.Jobs;
 
-// JOBS.md 13-15: the contacts, tasks and notes views on the sample.
+// The contacts, tasks and notes views on the sample.
 public class ContactTaskNoteTests
 {
     private static void Filter(Control view, string text) => view.GetVisualDescendants().OfType<TextBox>().First().Text = text;

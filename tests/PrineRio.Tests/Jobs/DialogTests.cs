@@ -8,7 +8,7 @@ using static PrineRio.Tests.Jobs.Program;
 
 namespace PrineRio.Tests.Jobs;
 
-// JOBS.md 20: the reset-password dialog.
+// The reset-password dialog.
 public class DialogTests
 {
     [AvaloniaFact]

@@ -17,7 +17,7 @@ using static PrineRio.Tests.Migration.Ui;
 
 namespace PrineRio.Tests.Jobs;
 
-// JOBS.md 2-5: open PST files, read and filter mail, remove files; and the rules they rest on.
+// Open PST files, read and filter mail, remove files; and the rules they rest on.
 public class MailTests
 {
     private static ListBox List(MailView mail) => mail.FindControl<ListBox>("ListView");

@@ -10,7 +10,7 @@ using static PrineRio.Tests.Migration.Ui;
 
 namespace PrineRio.Tests.Jobs;
 
-// JOBS.md 6: searching mail, and how its criteria combine.
+// Searching mail, and how its criteria combine.
 public class SearchTests
 {
     private static string[] Found(SearchMailViewModel model) => model.FilteredMessages.Select(m => m.Message.Subject).Order().ToArray();

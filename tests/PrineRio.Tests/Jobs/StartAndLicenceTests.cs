@@ -10,7 +10,7 @@ using static PrineRio.Tests.Migration.Ui;
 
 namespace PrineRio.Tests.Jobs;
 
-// JOBS.md 1, 16, 17, 18: start, licence windows, demo mode, About.
+// Start, licence windows, demo mode, About.
 public class StartAndLicenceTests
 {
     private const string Refused = "We were unable to activate your license: The licence server refused the activation.";

@@ -11,7 +11,7 @@ using static PrineRio.Tests.Migration.Ui;
 
 namespace PrineRio.Tests.Migration;
 
-// One test a job (JOBS.md 7, 8, 9, 10, 11, 19): the program's windows against the tests' Dovecot.
+// One test a job: the program's windows against the tests' Dovecot.
 public class MigrationJobTests
 {
     [AvaloniaFact]
