@@ -124,6 +124,7 @@ public partial class HistoryLoginWindow : Window
                     else
                     {
                         context.IsLoading = false;
+                        ImapClient.Dispose();
                         await MessageBox.ShowAsync(VisualRoot as Window, "Please check your username / password. If it is Correct then check the settings that need to be enabled", "Message", false, "OK");
                         return;
                     }
@@ -131,6 +132,7 @@ public partial class HistoryLoginWindow : Window
                 catch (Exception)
                 {
                     context.IsLoading = false;
+                    ImapClient.Dispose();
                     await MessageBox.ShowAsync(VisualRoot as Window, "Please check your username / password. If it is Correct then check the settings that need to be enabled", "Message", false, "OK");
                     return;
                 }

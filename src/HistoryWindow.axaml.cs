@@ -102,7 +102,7 @@ public partial class HistoryWindow : Window
                 using var fs = new FileStream(history.PstFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 using var pst = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(fs);
 
-                var linked = CancellationTokenSource.CreateLinkedTokenSource(GlobalCancellationToken,history.ProcessingCancellationToken);
+                using var linked = CancellationTokenSource.CreateLinkedTokenSource(GlobalCancellationToken,history.ProcessingCancellationToken);
 
                 await MigrateFailedMessagesAsync(pst, history, linked.Token);
                 history.Refresh();

@@ -103,6 +103,7 @@ namespace PrineRio
                         {
                             // Server validation failed - show error
                             viewModel.IsLoading = false;
+                            progressViewModel.ImapClient.Dispose();
                             await MessageBox.ShowAsync((Window)VisualRoot,
                             "Please check your username / password. If it is Correct then check the settings that need to be enabled", "Message", false);
                             return; // Exit the method
@@ -111,6 +112,7 @@ namespace PrineRio
                     catch (Exception)
                     {
                         viewModel.IsLoading = false;
+                        progressViewModel.ImapClient.Dispose();
                         await MessageBox.ShowAsync((Window)VisualRoot,
                         "Please check your username / password. If it is Correct then check the settings that need to be enabled", "Message", false);
                         return; // Exit the method

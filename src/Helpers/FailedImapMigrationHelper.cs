@@ -28,6 +28,7 @@ namespace PrineRio.Helpers
         private readonly object _clientSwapLock = new object();
         private readonly Dictionary<ImapClient, int> _inflightPerClient = new();
         private readonly HashSet<ImapClient> _pendingDispose = new();
+        private readonly object _logLock = new();
 
         public FailedImapMigrationHelper(ImapClient imapClient)
         {
@@ -183,8 +184,11 @@ namespace PrineRio.Helpers
                     await TryReconnectAsync(token);
                     if (++attempt >= 3)
                     {
-                        using var writer = new StreamWriter(history.LogFilePath, true);
-                        writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
+                        lock (_logLock) // parallel appends share one log file
+                        {
+                            using var writer = new StreamWriter(history.LogFilePath, true);
+                            writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
+                        }
                         return false;
                     }
                 }
@@ -206,8 +210,11 @@ namespace PrineRio.Helpers
 
                     if (attempt >= 3)
                     {
-                        using var writer = new StreamWriter(history.LogFilePath, true);
-                        writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
+                        lock (_logLock) // parallel appends share one log file
+                        {
+                            using var writer = new StreamWriter(history.LogFilePath, true);
+                            writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
+                        }
                         return false;
                     }
                     int extraBackoff = (exMsg.Contains("bye") || exMsg.Contains("logging out")) ? 2000 : 0;
@@ -218,10 +225,11 @@ namespace PrineRio.Helpers
                 }
                 catch (Exception ex)
                 {
-                    using (var writer = new StreamWriter(history.LogFilePath, true))
-                    {
-                        writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
-                    }
+                    lock (_logLock) // parallel appends share one log file
+                        using (var writer = new StreamWriter(history.LogFilePath, true))
+                        {
+                            writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
+                        }
                     return false;
                 }
                 finally
@@ -241,8 +249,16 @@ namespace PrineRio.Helpers
             var tasks = new List<Task>();
             foreach (var (message, entryId) in batch)
             {
-                token.ThrowIfCancellationRequested();
-                await semaphore.WaitAsync(token);
+                try
+                {
+                    token.ThrowIfCancellationRequested();
+                    await semaphore.WaitAsync(token);
+                }
+                catch (OperationCanceledException)
+                {
+                    await Task.WhenAll(tasks).ContinueWith(_ => { }); // the started tasks end before the semaphore is disposed
+                    throw;
+                }
 
                 tasks.Add(Task.Run(async () =>
                 {
@@ -252,7 +268,7 @@ namespace PrineRio.Helpers
                         {
                             tracker.MarkAsProcessed(entryId, "S");
                             Interlocked.Increment(ref success);
-                            history.RetryFailedCount++;
+                            lock (history) history.RetryFailedCount++;
                             tracker.ClearFailedMessagesAfterSuccess(entryId);
                         }
                         else
@@ -444,6 +460,7 @@ namespace PrineRio.Helpers
         {
             _folderCache.Clear();
             _inflightPerClient.Clear();
+            foreach (var client in _pendingDispose) { try { client.Dispose(); } catch { } }
             _pendingDispose.Clear();
             _reconnectLock?.Dispose();
             _imapClient?.Dispose();

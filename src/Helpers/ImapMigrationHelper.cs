@@ -25,6 +25,7 @@ namespace PrineRio.Helpers
         private readonly object _clientSwapLock = new();
         private readonly Dictionary<ImapClient, int> _inflightPerClient = new();
         private readonly HashSet<ImapClient> _pendingDispose = new();
+        private readonly object _logLock = new();
 
         public ImapMigrationHelper(ImapClient imapClient)
         {
@@ -193,8 +194,11 @@ namespace PrineRio.Helpers
                     await TryReconnectAsync(token);
                     if (++attempt >= 3)
                     {
-                        using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
-                        logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
+                        lock (_logLock) // parallel appends share one log file
+                        {
+                            using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
+                            logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
+                        }
                         return false;
                     }
                 }
@@ -214,8 +218,11 @@ namespace PrineRio.Helpers
                     }
                     if (attempt >= 3)
                     {
-                        using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
-                        logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
+                        lock (_logLock) // parallel appends share one log file
+                        {
+                            using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
+                            logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
+                        }
                         return false;
                     }
 
@@ -227,8 +234,11 @@ namespace PrineRio.Helpers
                 }
                 catch (Exception ex)
                 {
-                    using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
-                    logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
+                    lock (_logLock) // parallel appends share one log file
+                    {
+                        using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
+                        logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
+                    }
                     return false;
                 }
                 finally
@@ -266,8 +276,16 @@ namespace PrineRio.Helpers
 
             foreach (var (message, entryId) in batch)
             {
-                token.ThrowIfCancellationRequested();
-                await semaphore.WaitAsync(token);
+                try
+                {
+                    token.ThrowIfCancellationRequested();
+                    await semaphore.WaitAsync(token);
+                }
+                catch (OperationCanceledException)
+                {
+                    await Task.WhenAll(tasks).ContinueWith(_ => { }); // the started tasks end before the semaphore is disposed
+                    throw;
+                }
 
                 tasks.Add(Task.Run(async () =>
                 {
@@ -505,6 +523,7 @@ namespace PrineRio.Helpers
             _imapClient?.Dispose();
             _folderCache.Clear();
             _inflightPerClient.Clear();
+            foreach (var client in _pendingDispose) { try { client.Dispose(); } catch { } }
             _pendingDispose.Clear();
             _reconnectLock.Dispose();
         }

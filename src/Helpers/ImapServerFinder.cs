@@ -111,7 +111,7 @@ public class ImapServerFinder
         if (!string.IsNullOrEmpty(knownProvider))
             return knownProvider;
 
-        string autodiscoverResult = await CheckDnsAutodiscoverAsync(domain);
+        string autodiscoverResult = await CheckAutodiscoverAsync(domain, emailAddress);
         if (!string.IsNullOrEmpty(autodiscoverResult))
             return autodiscoverResult;
 

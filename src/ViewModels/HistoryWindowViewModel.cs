@@ -113,7 +113,7 @@ namespace PrineRio.ViewModels
             }
             finally
             {
-                if (HistoryCollection.Contains(info))
+                if (HistoryCollection.Contains(info) && !Directory.Exists(info.DbFolderPath)) // a folder that could not be deleted stays listed
                 {
                     HistoryCollection.Remove(info);
                 }

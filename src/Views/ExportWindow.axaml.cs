@@ -103,6 +103,7 @@ public partial class ExportWindow : Window
                 else
                 {
                     viewModel.IsLoading = false;
+                    progressViewModel.ImapClient.Dispose();
                     await MessageBox.ShowAsync(VisualRoot as Window, "Please check your username / password. If it is Correct then check the settings that need to be enabled", "Message", false, "OK");
 
                     return;
@@ -111,6 +112,7 @@ public partial class ExportWindow : Window
             catch (Exception)
             {
                 viewModel.IsLoading = false;
+                progressViewModel.ImapClient.Dispose();
                 await MessageBox.ShowAsync(VisualRoot as Window, "Please check your username / password. If it is Correct then check the settings that need to be enabled", "Message", false, "OK");
                 return;
             }
