@@ -289,7 +289,7 @@ namespace PrineRio.Helpers
             }, RegexOptions.Compiled);
 
             // Apply broad styling to elements in the head section
-            html = Regex.Replace(html, @"(?i)<head[^>]*>", m =>
+            html = Regex.Replace(html, @"(?i)<head\b[^>]*>", m => // not <header>
                 $"{m.Value}<style>body, table, td, tr, p, div, span, a, h1, h2, h3, h4, h5, h6 {{ background-color: {backgroundColor} !important; color: {foregroundColor} !important; border-color: {borderColor} !important; }}</style>",
                 RegexOptions.Compiled);
 

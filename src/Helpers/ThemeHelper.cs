@@ -76,7 +76,8 @@ namespace PrineRio.Helpers
             // If <html> exists but <body> is missing, wrap <body> inside <html>
             if (hasHtml && !hasBody)
             {
-                return Regex.Replace(html, @"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)", "$1<body>") + "</body>";
+                html = Regex.Replace(html, @"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)", "$1<body>", RegexOptions.IgnoreCase);
+                return Regex.IsMatch(html, "</html>", RegexOptions.IgnoreCase) ? Regex.Replace(html, "</html>", "</body>$0", RegexOptions.IgnoreCase) : html + "</body>";
             }
 
             return html;
@@ -111,9 +112,9 @@ namespace PrineRio.Helpers
                 }}
             </style>";
 
-            if (Regex.IsMatch(html, @"<head[^>]*>", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(html, @"<head\b[^>]*>", RegexOptions.IgnoreCase)) // not <header>
             {
-                return Regex.Replace(html, @"(<head[^>]*>)", "$1" + globalStyle, RegexOptions.IgnoreCase);
+                return Regex.Replace(html, @"(<head\b[^>]*>)", "$1" + globalStyle, RegexOptions.IgnoreCase);
             }
             else
             {
@@ -130,7 +131,7 @@ namespace PrineRio.Helpers
                     string attributes = m.Groups[1].Value;
 
                     // Check if there's an existing style attribute
-                    if (!attributes.Contains("style"))
+                    if (!Regex.IsMatch(attributes, @"(?<![\w-])style\s*=", RegexOptions.IgnoreCase))
                     {
                         // Add a new style attribute
                         attributes += $" style=\"color: {foregroundColor} !important;\"";

@@ -107,7 +107,15 @@ public partial class SearchMailViewModel : ViewModelBase
                 {
                     token.ThrowIfCancellationRequested();
 
-                    var msg = PST.ExtractMessage(message);
+                    MapiMessage msg;
+                    try
+                    {
+                        msg = PST.ExtractMessage(message);
+                    }
+                    catch (Exception)
+                    {
+                        continue; // a message that cannot be read is passed over, not the rest of its folder
+                    }
 
                     bool dateMatch = (StartDate == null || msg.DeliveryTime.Date >= StartDate.Value.Date) && (EndDate == null || msg.DeliveryTime.Date <= EndDate.Value.Date);
 

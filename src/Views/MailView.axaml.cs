@@ -236,7 +236,9 @@ public partial class MailView : UserControl
             }
         }
         catch (Exception exception)
-        { }
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, exception.Message, "Error", false, "OK");
+        }
     }
 
     private void SearchBorder_PointerPressed(object sender, PointerPressedEventArgs e)
@@ -265,7 +267,9 @@ public partial class MailView : UserControl
             }
         }
         catch (Exception exception)
-        { }
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, exception.Message, "Error", false, "OK");
+        }
     }
 
     private async void SaveAttachment_Click(object sender, RoutedEventArgs e)
@@ -446,7 +450,9 @@ public partial class MailView : UserControl
             }
         }
         catch (Exception exception)
-        { }
+        {
+            await MessageBox.ShowAsync(this.GetVisualRoot() as Window, exception.Message, "Error", false, "OK");
+        }
     }
 
     private async void ClearQuickFiltersButton_Click(object sender, RoutedEventArgs e)
