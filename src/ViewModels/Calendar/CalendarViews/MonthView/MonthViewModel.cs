@@ -179,7 +179,7 @@ namespace PrineRio.ViewModels
                     {
                         if (exception.OriginalStartDate.Date == date.Date)
                         {
-                            return true;
+                            return false; // the occurrence of that date was cancelled or moved
                         }
                     }
                 }
