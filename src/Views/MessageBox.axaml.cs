@@ -26,7 +26,7 @@ namespace PrineRio.Views
             messageBox.btnOk.Content = okButtonText;
             messageBox.btnCancel.IsVisible = showYesNoButtons;
 
-            if (owner != null)
+            if (owner is { IsVisible: true }) // an owner that has closed is no owner
             {
                 await messageBox.ShowDialog(owner);
             }

@@ -41,6 +41,16 @@ public class MigrationJobTests
         var logs = Fresh();
         var nodes = await Tree();
         nodes[0].IsChecked = true;
+        MessageBox shown = null;
+        Window.WindowOpenedEvent.AddClassHandler<MessageBox>((box, _) => shown = box);
+        var cancelled = Export(nodes, logs);
+        var email = cancelled.FindControl<TextBox>("textBoxEmail");
+        email.Text = "carol@example.org";
+        email.RaiseEvent(new RoutedEventArgs(TextBox.LostFocusEvent)); // the Cancel click leaves the box: its server lookup starts
+        Click(cancelled, "Cancel");
+        // The lookup ends after its window has closed: its message is shown on its own, and the program goes on.
+        Assert.StartsWith("Failed to get IMAP Server name", (await Until(() => shown)).FindControl<TextBlock>("tbkMessage").Text);
+        shown.Close();
 
         Assert.Equal(Done, await Migrate(Export(nodes, logs)));
 
