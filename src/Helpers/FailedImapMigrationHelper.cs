@@ -184,11 +184,7 @@ namespace PrineRio.Helpers
                     await TryReconnectAsync(token);
                     if (++attempt >= 3)
                     {
-                        lock (_logLock) // parallel appends share one log file
-                        {
-                            using var writer = new StreamWriter(history.LogFilePath, true);
-                            writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
-                        }
+                        LogFailure(history.LogFilePath, folderName, message.Subject, ex.Message);
                         return false;
                     }
                 }
@@ -210,11 +206,7 @@ namespace PrineRio.Helpers
 
                     if (attempt >= 3)
                     {
-                        lock (_logLock) // parallel appends share one log file
-                        {
-                            using var writer = new StreamWriter(history.LogFilePath, true);
-                            writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
-                        }
+                        LogFailure(history.LogFilePath, folderName, message.Subject, ex.Message ?? "Unknown");
                         return false;
                     }
                     int extraBackoff = (exMsg.Contains("bye") || exMsg.Contains("logging out")) ? 2000 : 0;
@@ -225,17 +217,23 @@ namespace PrineRio.Helpers
                 }
                 catch (Exception ex)
                 {
-                    lock (_logLock) // parallel appends share one log file
-                        using (var writer = new StreamWriter(history.LogFilePath, true))
-                        {
-                            writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
-                        }
+                    LogFailure(history.LogFilePath, folderName, message.Subject, ex.Message ?? "Unknown");
                     return false;
                 }
                 finally
                 {
                     ReleaseClient(client);
                 }
+            }
+        }
+
+        // Parallel appends share one log file: one failure line at a time.
+        private void LogFailure(string logFilePath, string folderName, string subject, string error)
+        {
+            lock (_logLock)
+            {
+                using var writer = new StreamWriter(logFilePath, true);
+                writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{subject}' failed. Error: {error}");
             }
         }
 

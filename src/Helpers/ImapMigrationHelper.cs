@@ -194,11 +194,7 @@ namespace PrineRio.Helpers
                     await TryReconnectAsync(token);
                     if (++attempt >= 3)
                     {
-                        lock (_logLock) // parallel appends share one log file
-                        {
-                            using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
-                            logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message}");
-                        }
+                        LogFailure(viewModel.LogFilePath, folderName, message.Subject, ex.Message);
                         return false;
                     }
                 }
@@ -218,11 +214,7 @@ namespace PrineRio.Helpers
                     }
                     if (attempt >= 3)
                     {
-                        lock (_logLock) // parallel appends share one log file
-                        {
-                            using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
-                            logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
-                        }
+                        LogFailure(viewModel.LogFilePath, folderName, message.Subject, ex.Message ?? "Unknown");
                         return false;
                     }
 
@@ -234,11 +226,7 @@ namespace PrineRio.Helpers
                 }
                 catch (Exception ex)
                 {
-                    lock (_logLock) // parallel appends share one log file
-                    {
-                        using var logWriter = new StreamWriter(viewModel.LogFilePath, true);
-                        logWriter.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{message.Subject}' failed. Error: {ex.Message ?? "Unknown"}");
-                    }
+                    LogFailure(viewModel.LogFilePath, folderName, message.Subject, ex.Message ?? "Unknown");
                     return false;
                 }
                 finally
@@ -246,6 +234,16 @@ namespace PrineRio.Helpers
                     // Always release the per-attempt client binding (do NOT dispose shared client here)
                     ReleaseClient(client);
                 }
+            }
+        }
+
+        // Parallel appends share one log file: one failure line at a time.
+        private void LogFailure(string logFilePath, string folderName, string subject, string error)
+        {
+            lock (_logLock)
+            {
+                using var writer = new StreamWriter(logFilePath, true);
+                writer.WriteLine($"{DateTime.Now} :: Folder: {folderName}, Message '{subject}' failed. Error: {error}");
             }
         }
 
