@@ -42,7 +42,7 @@ public class MigrationJobTests
         var nodes = await Tree();
         nodes[0].IsChecked = true;
         MessageBox shown = null;
-        Window.WindowOpenedEvent.AddClassHandler<MessageBox>((box, _) => shown = box);
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<MessageBox>((box, _) => shown = box);
         var cancelled = Export(nodes, logs);
         var email = cancelled.FindControl<TextBox>("textBoxEmail");
         email.Text = "carol@example.org";
